@@ -33,24 +33,24 @@ internal sealed class EnumValue : ValueBase
         Value = 0,
     }
 
-    public override object GetBoxedValue()
+    public override object BoxedValue()
     {
         return GetEnumValue();
     }
 
-    public override void SetBoxedValue(object value)
+    public override void BoxedValue(object value)
     {
         // Parses the text form of value as the current enum type, so TypeCode must already be set.
         SetEnumValue((Enum)Enum.Parse(GetEnumValue().GetType(), value.ToString()));
     }
 
-    public override ValueBase AssignFrom(ValueBase other)
+    public override ValueBase CopyFrom(ValueBase other)
     {
         // Base state is copied before the type check, so an unsupported source still overwrites it
         // before the throw.
-        SetBaseState(other.GetBaseState());
+        SetFlags(other.GetFlags());
         // The type number picks the cast below; unknown numbers throw ArgumentOutOfRangeException.
-        var u = other.GetTypeNumber();
+        var u = other.GetKind();
         switch (u)
         {
             case 15:
@@ -67,28 +67,28 @@ internal sealed class EnumValue : ValueBase
                 SetEnumValue((Enum)Enum.ToObject(TypeCode.GetType(), ((BoolValue)other).GetValue()));
                 break;
             case 16:
-                SetEnumValue((Enum)Enum.ToObject(TypeCode.GetType(), ((Int16Value)other).GetValue()));
+                SetEnumValue((Enum)Enum.ToObject(TypeCode.GetType(), ((ShortValue)other).GetValue()));
                 break;
             case 26:
                 SetEnumValue((Enum)Enum.ToObject(TypeCode.GetType(), ((UInt64Value)other).GetValue()));
                 break;
             case 25:
-                SetEnumValue((Enum)Enum.ToObject(TypeCode.GetType(), ((Int64Value)other).GetValue()));
+                SetEnumValue((Enum)Enum.ToObject(TypeCode.GetType(), ((LongValue)other).GetValue()));
                 break;
             case 10:
                 SetEnumValue((Enum)Enum.ToObject(TypeCode.GetType(), ((ByteValue)other).GetValue()));
                 break;
             case 23:
-                SetEnumValue((Enum)Enum.ToObject(TypeCode.GetType(), ((UInt32Value)other).GetValue()));
+                SetEnumValue((Enum)Enum.ToObject(TypeCode.GetType(), ((UnsignedValue)other).GetValue()));
                 break;
             case 19:
-                SetEnumValue((Enum)Enum.ToObject(TypeCode.GetType(), ((UInt16Value)other).GetValue()));
+                SetEnumValue((Enum)Enum.ToObject(TypeCode.GetType(), ((UShortValue)other).GetValue()));
                 break;
             case 21:
-                SetEnumValue((Enum)Enum.ToObject(TypeCode.GetType(), ((Int32Value)other).GetValue()));
+                SetEnumValue((Enum)Enum.ToObject(TypeCode.GetType(), ((IntValue)other).GetValue()));
                 break;
             case 8:
-                SetEnumValue((Enum)Enum.ToObject(TypeCode.GetType(), ((SByteValue)other).GetValue()));
+                SetEnumValue((Enum)Enum.ToObject(TypeCode.GetType(), ((SByteValue)other).Value()));
                 break;
             default:
                 throw new ArgumentOutOfRangeException();
@@ -96,12 +96,12 @@ internal sealed class EnumValue : ValueBase
         return this;
     }
 
-    public override ValueBase CloneObject()
+    public override ValueBase Clone()
     {
         var typeCode = this.TypeCode;
         // Goes through the constructor, so a null TypeCode clones as FallbackKind.Value.
         var pfObj = new EnumValue(typeCode);
-        pfObj.SetBaseState(GetBaseState());
+        pfObj.SetFlags(GetFlags());
         return pfObj;
     }
 }

@@ -18,64 +18,64 @@ internal sealed class FloatValue : ValueBase
         value = newValue;
     }
 
-    public override object GetBoxedValue()
+    public override object BoxedValue()
     {
         return GetValue();
     }
 
-    public override void SetBoxedValue(object boxed)
+    public override void BoxedValue(object boxed)
     {
         SetValue(Convert.ToSingle(boxed));
     }
 
-    public override ValueBase __n5b1dbde0803ba4d9112f7c47()
+    public override ValueBase Clone()
     {
         FloatValue copy = new FloatValue();
         copy.SetValue(value);
-        copy.aty(bsy());
+        copy.SetFlags(GetFlags());
         return copy;
     }
 
     public override ValueBase CopyFrom(ValueBase source)
     {
-        this.aty(source.bsy());
-        switch (source.aty())
+        this.SetFlags(source.GetFlags());
+        switch (source.GetKind())
         {
             case 0:
                 SetValue(((FloatValue)source).GetValue());
                 break;
             case 21:
-                SetValue((float)((UnsignedValue)source).aul());
+                SetValue((float)((UnsignedValue)source).GetValue());
                 break;
             case 6:
-                SetValue((float)((ShortValue)source).ks());
+                SetValue((float)((ShortValue)source).GetValue());
                 break;
             case 16:
-                SetValue((float)((IntValue)source).anp());
+                SetValue((float)((IntValue)source).GetValue());
                 break;
             case 26:
-                SetValue((float)((LongValue)source).axb());
+                SetValue((float)((LongValue)source).GetValue());
                 break;
             case 19:
-                SetValue((float)((DecimalValue)source).xi());
+                SetValue((float)((DecimalValue)source).GetValue());
                 break;
             case 25:
-                SetValue((float)((DoubleValue)source).arr());
+                SetValue((float)((DoubleValue)source).GetValue());
                 break;
             case 10:
-                SetValue((float)((UShortValue)source).aup());
+                SetValue((float)((UShortValue)source).GetValue());
                 break;
             case 23:
-                SetValue((float)((CharValue)source).kv());
+                SetValue((float)((CharValue)source).GetValue());
                 break;
             case 14:
-                SetValue((float)((ByteValue)source).xg());
+                SetValue((float)((ByteValue)source).GetValue());
                 break;
             case 15:
                 SetValue(Convert.ToSingle(((EnumValue)source).GetEnumValue()));
                 break;
             case 8:
-                SetValue((float)((SByteValue)source).axj());
+                SetValue((float)((SByteValue)source).Value());
                 break;
             default:
                 throw new ArgumentOutOfRangeException();

@@ -584,9 +584,57 @@ public class Main : MonoBehaviour
 
     private void ThreadTestGameIntegrity()
     {
-        object[] args = new object[1];
-        args[0] = this;
-        ResourceLoader.GetContext().mr(ResourceLoader.GetResourceStream(), "", args);
+        try
+        {
+            gameHashTestPassed = TestFilesIntegrity(fullPathGameFolderFull, fullPathGameAuxFile, gameFilesHashes, () => gameFilesTested++);
+        }
+        finally
+        {
+            gameHashTestRunning = false;
+        }
+    }
+
+    /// <summary>
+    /// Reads the list file (one "sha256hex  relative/path" line per file, as sha256sum prints it) into hashes, then
+    /// hashes each listed file; true only when every one exists and matches. A missing or unreadable list fails.
+    /// </summary>
+    private static bool TestFilesIntegrity(string folder, string listFile, Dictionary<string, string> hashes, Action onFileTested)
+    {
+        try
+        {
+            foreach (var line in File.ReadAllLines(listFile))
+            {
+                var parts = line.Split(new[] { ' ' }, 2);
+                if (parts.Length == 2)
+                    hashes[parts[1].TrimStart(' ', '*')] = parts[0];
+            }
+        }
+        catch
+        {
+            return false;
+        }
+
+        var passed = true;
+        foreach (var entry in hashes)
+        {
+            var path = Path.Combine(folder, entry.Key.Replace('/', Path.DirectorySeparatorChar));
+            try
+            {
+                using (var sha = System.Security.Cryptography.SHA256.Create())
+                using (var stream = File.OpenRead(path))
+                {
+                    var hash = BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", string.Empty);
+                    if (!string.Equals(hash, entry.Value, StringComparison.OrdinalIgnoreCase))
+                        passed = false;
+                }
+            }
+            catch
+            {
+                passed = false;
+            }
+            onFileTested();
+        }
+        return passed;
     }
 
     private void StopIntegrityCheckAndExit()
@@ -752,7 +800,7 @@ public class Main : MonoBehaviour
         System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo()
         {
             WorkingDirectory = fullPathGameFolderFull,
-            FileName = StringDecoder.amx(1200106204),
+            FileName = fullPathGameFull,
             Arguments = StringDecoder.amx(1200110463)
         });
         StatusMessage(StringDecoder.amx(1200110410), EStatus.Success);
@@ -1185,13 +1233,13 @@ public class Main : MonoBehaviour
                 progressControls.ShowPlay();
                 switch (obj.GetError())
                 {
-                    case HttpDownloader.DownloadErrorKind.NoConnection:
+                    case HttpDownloader.DownloadErrorKind.ConnectionError:
                         txtProgressText1.text = @"Не могу создать соединение.";
                         pbPrimary.Mode = ProgressBar.EMode.Paused;
                         Window.Taskbar.SetProgressColor(Window.TaskbarColor.Yellow);
                         StatusMessage("Попробуйте проверить наличие интернет соединения, и попробывать продолжить загрузку.", EStatus.Attention);
                         break;
-                    case HttpDownloader.DownloadErrorKind.NotFound:
+                    case HttpDownloader.DownloadErrorKind.HttpError:
                         txtProgressText1.text = @"Запрашиваемый файл не был найден на сервере.";
                         StatusMessage("Попробуйте проверить наличие интернет соединения, и попробывать продолжить загрузку.", EStatus.Attention);
                         break;
@@ -1474,9 +1522,14 @@ public class Main : MonoBehaviour
 
     private void ThreadTestLauncherIntegrity()
     {
-        object[] args = new object[1];
-        args[0] = this;
-        ResourceLoader.GetContext().mr(ResourceLoader.GetResourceStream(), "", args);
+        try
+        {
+            launcherHashTestPassed = TestFilesIntegrity(fullPathLauncher, fullPathLauncherAuxFile, launcherFilesHashes, () => launcherFilesTested++);
+        }
+        finally
+        {
+            launcherHashTestRunning = false;
+        }
     }
 
     public void StopCheckingLauncherIntegrityAndExit()

@@ -29,7 +29,7 @@ internal static class ResourceLoader
 
     public static string GetResourceName()
     {
-        return StringDecoder.Decode(1200099273);
+        return StringDecoder.amx(1200099273);
     }
 
     public static Stream GetResourceStream()

@@ -32,7 +32,7 @@ internal sealed class SourceReader :
         {
             throw new ArgumentNullException();
         }
-        if (!source.__nbe8c9dc59effacf39b928099())
+        if (!source.CanRead())
         {
             throw new ArgumentException();
         }
@@ -69,7 +69,7 @@ internal sealed class SourceReader :
             stream = null;
             if (source != null)
             {
-                source.__nbe8c9dc59effacf39b928099();
+                source.Close();
             }
         }
         stream = null;
