@@ -809,7 +809,9 @@ public class Main : MonoBehaviour
 
     private void StartContentLauncher()
     {
-        System.Diagnostics.Process.Start(fullPathLauncherOld);
+        // The inherited working directory is the content folder that CopyLauncherUpdateToContent deleted; Mono does
+        // not start a program there, and it keeps WorkingDirectory only without the shell.
+        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(fullPathLauncherOld) { WorkingDirectory = fullPathLauncherFolderOld, UseShellExecute = false });
         StatusMessage(StringDecoder.amx(1200110365), EStatus.Default);
         WaitUntilWindowAppearsAndExit(StringDecoder.amx(1200106604), StringDecoder.amx(1200106996), StringDecoder.amx(1200109809));
     }
@@ -823,7 +825,8 @@ public class Main : MonoBehaviour
 
     IEnumerator LauncherWindowWaiter()
     {
-        while (IsLauncherRunning())
+        // The updated launcher has its own title, so any window of the old launcher means it is still running.
+        while (IsWindowOpen(StringDecoder.amx(1200106604), StringDecoder.amx(1200106996), 0))
         {
             txtProgressText1.text = StringDecoder.amx(1200107348);
             yield return new WaitForSeconds(0.5f);
