@@ -810,8 +810,8 @@ public class Main : MonoBehaviour
     private void StartContentLauncher()
     {
         // The inherited working directory is the content folder that CopyLauncherUpdateToContent deleted; Mono does
-        // not start a program there, and it keeps WorkingDirectory only without the shell.
-        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(fullPathLauncherOld) { WorkingDirectory = fullPathLauncherFolderOld, UseShellExecute = false });
+        // not start a program there.
+        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(fullPathLauncherOld) { WorkingDirectory = fullPathLauncherFolderOld });
         StatusMessage(StringDecoder.amx(1200110365), EStatus.Default);
         WaitUntilWindowAppearsAndExit(StringDecoder.amx(1200106604), StringDecoder.amx(1200106996), StringDecoder.amx(1200109809));
     }
