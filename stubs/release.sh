@@ -64,7 +64,8 @@ launcher_folder "$out/root/$content" 1
 launcher_folder "$out/work/launcher2" 2
 pack "$out/server/launcher.7z" "$out/work/launcher2"
 
-# The game at versions 1 and 2 (copies for tests in games/), the full game (latest), the patch 1 -> 2, the repair kit.
+# The game at versions 1 and 2 (copies for tests in games/), the full game (latest), the patch 1 -> 2, a repair kit
+# for each version.
 game_folder "$out/games/1" 1
 game_folder "$out/games/2" 2
 pack "$out/server/game.7z" "$out/games/2"
@@ -76,9 +77,11 @@ mkdir -p "$out/work/patch1"
     fi
 done
 pack "$out/server/patch1.7z" "$out/work/patch1"
-pack "$out/server/repair2.7z" "$out/games/2"
 printf '{ "url": "%s/patch1.7z", "filesize": %d }\n' "$url" "$(stat -c %s "$out/server/patch1.7z")" > "$out/server/patch1"
-printf '{ "url": "%s/repair2.7z", "filesize": %d }\n' "$url" "$(stat -c %s "$out/server/repair2.7z")" > "$out/server/patch2$repair"
+for version in 1 2; do
+    pack "$out/server/repair$version.7z" "$out/games/$version"
+    printf '{ "url": "%s/repair%d.7z", "filesize": %d }\n' "$url" "$version" "$(stat -c %s "$out/server/repair$version.7z")" > "$out/server/patch$version$repair"
+done
 
 cat > "$out/server/version" <<JSON
 {
