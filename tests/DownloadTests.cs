@@ -39,8 +39,9 @@ public class DownloadTests
             Launcher launcher = install.Start();
             launcher.WaitFor("txtStatus: " + message);
             Assert.False(launcher.Printed("txtStatus: 1200100922"));
+            // An error with nothing under way: the window closes at once.
             launcher.Send("quit");
-            Assert.Equal(0, launcher.WaitForExit());
+            Assert.Equal(0, launcher.WaitForExit(3));
         }
     }
 

@@ -94,7 +94,7 @@ public class LauncherStartTests
             Launcher starter = install.Start(Path.Combine(install.Root, "Start.exe"));
             starter.WaitFor("txtStatus: Неизвестный режим запуска!!!");
             starter.Send("quit");
-            Assert.Equal(0, starter.WaitForExit());
+            Assert.Equal(0, starter.WaitForExit(3));
             for (int i = 0; i < 50 && install.WindowTitles().Length > 0; i++)
             {
                 Thread.Sleep(100);
