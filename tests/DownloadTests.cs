@@ -46,20 +46,21 @@ public class DownloadTests
     }
 
     [Theory]
-    [InlineData(false)]
-    [InlineData(true)]
-    public void ChangedOrMissingLauncherFile_FailsTheCheck_AndTheUpdateDownloadStarts(bool missing)
+    [InlineData(Install.ToolFile, false)]
+    [InlineData(Install.ToolFile, true)]
+    [InlineData(Install.ListFile, true)]
+    public void ChangedOrMissingLauncherFileOrList_FailsTheCheck_AndTheUpdateDownloadStarts(string name, bool missing)
     {
         using (var install = new Install())
         {
-            string tool = Path.Combine(install.Content, Install.ToolFile);
+            string file = Path.Combine(install.Content, name);
             if (missing)
             {
-                File.Delete(tool);
+                File.Delete(file);
             }
             else
             {
-                File.AppendAllText(tool, "#");
+                File.AppendAllText(file, "#");
             }
             install.StartServer(500000);
             Launcher launcher = install.Start();
