@@ -1,10 +1,10 @@
 #!/bin/bash
 # Stand-in for the product's release pipeline: builds the launcher and the starter, bundles the launcher into its one
-# native executable (NOTES.md), and lays out from that build an install root and the update server's data: version
+# native executable, and lays out from that build an install root and the update server's data: version
 # information, a launcher update, the full game, a patch from the older game and a repair kit.
 # Usage: stubs/release.sh [OUT]   (default OUT: out/ in the repository)
 # UPDATE_SERVER_PORT (default 18080) is the port on 127.0.0.1 that the URLs name.
-# Hidden names are their placeholders (StringDecoder.amx ids, see NOTES.md).
+# Hidden names are their placeholders (StringDecoder.amx ids).
 set -euo pipefail
 repo=$(cd "$(dirname "$0")/.." && pwd)
 out=$(mkdir -p "${1:-$repo/out}" && cd "${1:-$repo/out}" && pwd)

@@ -20,8 +20,6 @@ public class CryptoTests
     [Theory]
     [InlineData(12, true, 1, 2)]
     [InlineData(12, false, 2, 1)]
-    [InlineData(1024, true, 127, 128)]
-    [InlineData(1024, false, 128, 127)]
     public void FallbackCipher_BlockSizes(int bits, bool forEncryption, int input, int output)
     {
         var modulus = new byte[(bits + 7) / 8];

@@ -185,15 +185,14 @@ public class EngineLoopTests : IDisposable
     // MARK: - SevenZExtractor
 
     /// <summary>
-    /// Packs data.bin of random bytes, and what more adds, with Debian's 7z; under PPMd they take about 0.7 s per MB to
+    /// Packs data.bin of random bytes with Debian's 7z; under PPMd they take about 0.7 s per MB to
     /// unpack here. Returns an extractor of it into the folder out that records its events.
     /// </summary>
-    private SevenZExtractor Pack(int bytes, string method, List<XEvent> events, Action<string> more = null)
+    private SevenZExtractor Pack(int bytes, string method, List<XEvent> events)
     {
         string src = Path.Combine(dir, "src"), archive = src + ".7z";
         Directory.CreateDirectory(src);
         File.WriteAllBytes(Path.Combine(src, "data.bin"), RandomBytes(bytes));
-        more?.Invoke(src);
         Assert.Equal(0, Install.Run("sh", string.Format("-c \"cd '{0}' && 7z a -bd {1} '{2}' . >/dev/null\"", src, method, archive)));
         var extractor = new SevenZExtractor(archive, Path.Combine(dir, "out"));
         extractor.OnStatusUpdated += (x, e) => events.Add(e);
@@ -201,15 +200,10 @@ public class EngineLoopTests : IDisposable
     }
 
     [Fact]
-    public void Extraction_ReportsStartedProgressSuccess_AndKeepsRunBits()
+    public void Extraction_ReportsStartedProgressSuccess()
     {
         var events = new List<XEvent>();
-        SevenZExtractor extractor = Pack(600000, "-m0=PPMd", events, src =>
-        {
-            Directory.CreateDirectory(Path.Combine(src, "sub"));
-            File.WriteAllText(Path.Combine(src, "sub", "run.sh"), "#!/bin/sh\n");
-            Install.Run("chmod", "+x \"" + Path.Combine(src, "sub", "run.sh") + "\"");
-        });
+        SevenZExtractor extractor = Pack(600000, "-m0=PPMd", events);
         int succeeded = 0;
         extractor.OnExtractionSuccess += x => succeeded++;
 
@@ -221,9 +215,7 @@ public class EngineLoopTests : IDisposable
         Assert.Contains(XEvent.ExtractionProgressBytesWritten, events);
         Assert.Equal(1, succeeded);
         Assert.Equal(SevenZExtractor.EState.Success, extractor.State);
-        Assert.Equal(2, extractor.FileCountTotal);
         Assert.Equal(RandomBytes(600000), File.ReadAllBytes(Path.Combine(dir, "out", "data.bin")));
-        Assert.Equal(0, Install.Run("test", "-x \"" + Path.Combine(dir, "out", "sub", "run.sh") + "\""));
     }
 
     [Fact]

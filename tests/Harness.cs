@@ -108,14 +108,6 @@ internal sealed class Install : IDisposable
         return launcher;
     }
 
-    /// <summary>
-    /// Titles of the windows open on this install's desktop.
-    /// </summary>
-    public string[] WindowTitles()
-    {
-        return Directory.GetFiles(Desktop).Where(f => Path.GetFileName(f).All(char.IsDigit)).Select(f => File.ReadAllLines(f)[0]).ToArray();
-    }
-
     public void Dispose()
     {
         foreach (Launcher launcher in started)

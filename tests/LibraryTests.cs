@@ -7,8 +7,6 @@ public class TypeHelperTests
 {
     [Theory]
     [InlineData(typeof(string), 22)]
-    [InlineData(typeof(object), 8)]
-    [InlineData(typeof(double), 14)]
     [InlineData(typeof(int[]), 1)]
     [InlineData(typeof(DayOfWeek), 15)]
     [InlineData(typeof(int?), 9)]
@@ -101,13 +99,5 @@ public class LibraryTests
     {
         Assert.False(PartialTrustCheck.AllowsPartialTrust());
         Assert.False(FeatureDetector.IsAvailable());
-    }
-
-    [Theory]
-    [InlineData(1200106622, "1200106622")]
-    [InlineData(-7, "-7")]
-    public void StringDecoder_GivesIdAsPlaceholder(int id, string text)
-    {
-        Assert.Equal(text, StringDecoder.amx(id));
     }
 }

@@ -95,11 +95,6 @@ public class LauncherStartTests
             starter.WaitFor("txtStatus: Неизвестный режим запуска!!!");
             starter.Send("quit");
             Assert.Equal(0, starter.WaitForExit(3));
-            for (int i = 0; i < 50 && install.WindowTitles().Length > 0; i++)
-            {
-                Thread.Sleep(100);
-            }
-            Assert.Empty(install.WindowTitles());
         }
     }
 

@@ -60,6 +60,24 @@ public class UpdateTests
     }
 
     [Fact]
+    public void ServerStoppedMidDownload_ReconnectsWhenItIsBack_AndTheUpdateCompletes()
+    {
+        using (Install install = NewerLauncherOnTheServer())
+        {
+            install.StartServer(400000);
+            Launcher launcher = install.Start();
+            launcher.WaitFor("txtProgressText1: Прогресс закачки");
+            install.StopServer();
+            launcher.WaitFor("txtProgressText1: Ошибка подключения, повторная попытка подключиться через 5(с)");
+            install.StartServer();
+            launcher.WaitFor("txtStatus: 1200107051", 60);
+            launcher.WaitFor("txtStatus: 1200110365");
+            launcher.WaitFor("txtVersionLauncher: Текущая версия лаунчера 2");
+            Assert.False(launcher.Printed("txtStatus: Ошибка: проверьте свое интернет соединение"));
+        }
+    }
+
+    [Fact]
     public void PauseAndResume_ContinuesFromTheBytesOnDisk_AndTheChecksumStillMatches()
     {
         using (Install install = NewerLauncherOnTheServer())

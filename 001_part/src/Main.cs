@@ -595,8 +595,7 @@ public class Main : MonoBehaviour
     }
 
     /// <summary>
-    /// Reads the list file (one "sha256hex  relative/path" line per file, as sha256sum prints it) into hashes, then
-    /// hashes each listed file; true only when every one exists and matches. A missing or unreadable list fails.
+    /// Проверка файлов по списку хешей (строки "sha256  путь", как у sha256sum): true, если все файлы есть и совпадают.
     /// </summary>
     private static bool TestFilesIntegrity(string folder, string listFile, Dictionary<string, string> hashes, Action onFileTested)
     {
@@ -809,8 +808,6 @@ public class Main : MonoBehaviour
 
     private void StartContentLauncher()
     {
-        // The inherited working directory is the content folder that CopyLauncherUpdateToContent deleted; Mono does
-        // not start a program there.
         System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(fullPathLauncherOld) { WorkingDirectory = fullPathLauncherFolderOld });
         StatusMessage(StringDecoder.amx(1200110365), EStatus.Default);
         WaitUntilWindowAppearsAndExit(StringDecoder.amx(1200106604), StringDecoder.amx(1200106996), StringDecoder.amx(1200109809));
@@ -825,7 +822,7 @@ public class Main : MonoBehaviour
 
     IEnumerator LauncherWindowWaiter()
     {
-        // The updated launcher has its own title, so any window of the old launcher means it is still running.
+        // Ждём, пока открыто окно старого лаунчера
         while (IsWindowOpen(StringDecoder.amx(1200106604), StringDecoder.amx(1200106996), 0))
         {
             txtProgressText1.text = StringDecoder.amx(1200107348);

@@ -1,5 +1,5 @@
 // Stand-in for the Windows desktop plugin (window title, frameless window, dragging, taskbar
-// progress, the list of open windows). Each process's window is one file in a folder shared by the
+// progress, the list of open windows); the calls that only change the look do nothing here. Each process's window is one file in a folder shared by the
 // processes of this machine: DESKTOP_WINDOWS_DIR, or desktop-windows in the temp folder. The file is
 // named by the process id; line 1 is the window title, line 2 the executable path.
 using System;
@@ -19,44 +19,25 @@ public static class Window
 
     public static class Taskbar
     {
-        /// <summary>
-        /// Progress shown on the taskbar button, 0..1.
-        /// </summary>
-        public static float Progress { get; private set; }
-
-        public static TaskbarColor Color { get; private set; }
-
         public static void ResetProgress()
         {
-            Progress = 0f;
         }
 
         public static void SetProgress(float value)
         {
-            Progress = value;
         }
 
         public static void SetProgressColor(TaskbarColor color)
         {
-            Color = color;
         }
 
         public static void UpdateProgressValue(float value)
         {
-            Progress = value;
         }
     }
 
     private static readonly object entryLock = new object();
     private static bool removeOnExit;
-
-    public static string Title { get; private set; }
-
-    public static bool IsAboveRendering { get; private set; }
-
-    public static bool IsGrabbed { get; private set; }
-
-    public static int FlashCount { get; private set; }
 
     /// <summary>
     /// Writes or replaces this process's window entry; it is removed when the process exits.
@@ -78,7 +59,6 @@ public static class Window
             {
                 File.Move(temp, path);
             }
-            Title = title;
 
             if (!removeOnExit)
             {
@@ -90,32 +70,25 @@ public static class Window
 
     public static void AboveRendering()
     {
-        IsAboveRendering = true;
     }
 
     public static void GrabStart()
     {
-        IsGrabbed = true;
     }
 
     public static void GrabEnd()
     {
-        IsGrabbed = false;
     }
 
     public static void FlashUntilFocus(int count)
     {
-        FlashCount = count;
     }
 }
 
 public static class BorderlessWindow
 {
-    public static bool IsFrameless { get; private set; }
-
     public static void SetFramelessWindow()
     {
-        IsFrameless = true;
     }
 }
 

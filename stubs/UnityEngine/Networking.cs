@@ -34,10 +34,6 @@ namespace UnityEngine.Networking
 
         public long responseCode { get; private set; }
 
-        public string error { get; private set; }
-
-        public bool isDone { get; private set; }
-
         /// <summary>
         /// Connection refused, name not resolved, timeout, a broken transfer or Abort.
         /// </summary>
@@ -82,12 +78,12 @@ namespace UnityEngine.Networking
 
         public void Abort()
         {
-            Stop("Request aborted");
+            Stop();
         }
 
         public void Dispose()
         {
-            Stop("Request aborted");
+            Stop();
         }
 
         // MARK: - Worker thread
@@ -116,7 +112,6 @@ namespace UnityEngine.Networking
                 }
 
                 long code = (long)response.StatusCode;
-                string status = string.Format("HTTP/{0} {1} {2}", response.ProtocolVersion, code, response.StatusDescription);
                 var headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                 foreach (string key in response.Headers.AllKeys)
                     headers[key] = response.Headers[key];
@@ -124,8 +119,6 @@ namespace UnityEngine.Networking
                 {
                     responseCode = code;
                     responseHeaders = headers;
-                    if (code >= 400)
-                        error = status;
                 });
 
                 // The body of an error response is not handed to the handler.
@@ -136,25 +129,27 @@ namespace UnityEngine.Networking
                     {
                         var buffer = new byte[handler.ChunkSize];
                         int length;
+                        long received = 0;
                         while (!stopped && (length = stream.Read(buffer, 0, buffer.Length)) > 0)
                         {
+                            received += length;
                             var chunk = new byte[length];
                             Buffer.BlockCopy(buffer, 0, chunk, 0, length);
                             Deliver(scene, () =>
                             {
                                 if (!handler.Receive(chunk))
-                                    Stop("Request aborted");
+                                    Stop();
                             });
                         }
+                        if (!stopped && received < response.ContentLength)
+                            throw new WebException("The connection closed before the whole body arrived", WebExceptionStatus.ConnectionClosed);
                     }
                 }
-                Deliver(scene, () => Complete(null));
+                Deliver(scene, () => Complete(false));
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                var web = e as WebException;
-                string message = web != null && web.Status == WebExceptionStatus.RequestCanceled ? "Request aborted" : e.Message;
-                Deliver(scene, () => Complete(message));
+                Deliver(scene, () => Complete(true));
             }
             finally
             {
@@ -165,17 +160,13 @@ namespace UnityEngine.Networking
 
         /// <summary>
         /// A Range header goes through AddRange (HttpWebRequest refuses it in Headers); only the
-        /// "bytes=from-" and "bytes=from-to" forms are used.
+        /// "bytes=from-" form is used.
         /// </summary>
         static void SetHeader(HttpWebRequest request, string name, string value)
         {
             if (string.Equals(name, "Range", StringComparison.OrdinalIgnoreCase) && value.StartsWith("bytes=", StringComparison.Ordinal))
             {
-                string[] bounds = value.Substring(6).Split('-');
-                if (bounds[1].Length == 0)
-                    request.AddRange(long.Parse(bounds[0]));
-                else
-                    request.AddRange(long.Parse(bounds[0]), long.Parse(bounds[1]));
+                request.AddRange(long.Parse(value.Substring(6).TrimEnd('-')));
                 return;
             }
             request.Headers[name] = value;
@@ -192,23 +183,18 @@ namespace UnityEngine.Networking
 
         // MARK: - Main thread
 
-        void Complete(string networkError)
+        void Complete(bool networkError)
         {
             lock (sync)
                 stopped = true;
-            if (networkError != null)
-            {
-                isNetworkError = true;
-                error = networkError;
-            }
-            isDone = true;
+            isNetworkError = networkError;
             operation.done = true;
         }
 
         /// <summary>
         /// Ends a request in flight as a network error at once; nothing more is delivered.
         /// </summary>
-        void Stop(string networkError)
+        void Stop()
         {
             HttpWebRequest request;
             lock (sync)
@@ -217,7 +203,7 @@ namespace UnityEngine.Networking
                     return;
                 request = http;
             }
-            Complete(networkError);
+            Complete(true);
             if (request != null)
                 request.Abort();
         }
@@ -226,8 +212,6 @@ namespace UnityEngine.Networking
     public class DownloadHandler
     {
         internal byte[] preallocated;
-
-        public byte[] data { get { return GetData(); } }
 
         public string text
         {

@@ -257,13 +257,7 @@ namespace UnityEngine
 
         public Vector3 localScale { get; set; }
 
-        public Transform parent
-        {
-            get { return m_Parent; }
-            set { SetParent(value); }
-        }
-
-        public int childCount { get { return children.Count; } }
+        public Transform parent { get { return m_Parent; } }
 
         public void SetParent(Transform parent)
         {
@@ -276,11 +270,6 @@ namespace UnityEngine
             if ((object)parent != null)
                 parent.children.Add(this);
             Engine.ActiveChanged(gameObject, wasActive);
-        }
-
-        public Transform GetChild(int index)
-        {
-            return children[index];
         }
 
         /// <summary>

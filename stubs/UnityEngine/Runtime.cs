@@ -63,14 +63,8 @@ namespace UnityEngine
 
     public static class Screen
     {
-        public static int width { get; private set; }
-
-        public static int height { get; private set; }
-
         public static void SetResolution(int width, int height, bool fullscreen)
         {
-            Screen.width = width;
-            Screen.height = height;
         }
     }
 
@@ -86,11 +80,6 @@ namespace UnityEngine
         public static void Log(object message)
         {
             Write("", message);
-        }
-
-        public static void LogWarning(object message)
-        {
-            Write("Warning: ", message);
         }
 
         public static void LogError(object message)
