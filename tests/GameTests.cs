@@ -52,11 +52,12 @@ public class GameTests
             install.StartServer();
             Launcher launcher = install.Start();
             launcher.WaitFor("txtStatus: Загруженный файл не соответствует своему описанию. Пожалуйста попробуйте заново закачать файл.");
-            Assert.Empty(Directory.GetFiles(Path.Combine(install.Content, FileDownloaderManager.tempFolderName)));
-            Assert.False(File.Exists(Path.Combine(install.Root, Install.ArchivesFolder, Install.GameArchive)));
             Assert.False(launcher.Printed("txtStatus: 1200107172"));
             launcher.Send("quit");
             Assert.Equal(0, launcher.WaitForExit());
+            // The message is shown before the file is deleted; quitting in this state deletes nothing.
+            Assert.Empty(Directory.GetFiles(Path.Combine(install.Content, FileDownloaderManager.tempFolderName)));
+            Assert.False(File.Exists(Path.Combine(install.Root, Install.ArchivesFolder, Install.GameArchive)));
         }
     }
 
