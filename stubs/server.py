@@ -2,8 +2,8 @@
 """Stand-in for the launcher's update server: serves a folder over HTTP on 127.0.0.1.
 
 Usage: server.py FOLDER PORT [BYTES_PER_SECOND]
-A request with "Range: bytes=N-" is answered from byte N with status 206 and a Content-Range header holding the
-file's total length, as HttpDownloader reads it. Query strings are ignored. BYTES_PER_SECOND (0: no limit) slows
+A request with "Range: bytes=N-" is answered from byte N with status 206 and a Content-Range header
+"bytes N-LAST/TOTAL". Query strings are ignored. BYTES_PER_SECOND (0: no limit) slows
 every body so that a download can be paused by hand.
 """
 import http.server
@@ -35,7 +35,7 @@ class Handler(http.server.BaseHTTPRequestHandler):
         self.send_response(206 if ranged else 200)
         self.send_header("Content-Length", str(size - start))
         if ranged:
-            self.send_header("Content-Range", str(size))
+            self.send_header("Content-Range", "bytes %d-%d/%d" % (start, size - 1, size))
         self.end_headers()
         with open(path, "rb") as body:
             body.seek(start)

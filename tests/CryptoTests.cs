@@ -85,7 +85,7 @@ public class CryptoTests
     }
 
     [Fact]
-    public void PgpKeyHelper_EncryptThenDecryptGivesOriginal()
+    public void PgpKeyHelper_EncryptThenDecryptGivesOriginal_AndFailuresThrow()
     {
         var pair = new PgpKeyPair(PublicKeyAlgorithmTag.RsaGeneral, RsaKeys(), DateTime.UtcNow);
         var ring = new PgpKeyRingGenerator(PgpSignature.PositiveCertification, pair, "test", SymmetricKeyAlgorithmTag.Aes128, "pass".ToCharArray(), true, null, null, new SecureRandom());
@@ -100,8 +100,14 @@ public class CryptoTests
             PgpKeyHelper.EncryptFile(Path.Combine(dir, "in"), Path.Combine(dir, "out"), PgpKeyHelper.LoadPublicKey(publicText), true, true);
             var encrypted = File.ReadAllBytes(Path.Combine(dir, "out"));
             Assert.Equal(original, PgpKeyHelper.DecryptBytes(encrypted, secretText, "pass"));
-            Assert.Equal(Encoding.ASCII.GetBytes("1200111067"), PgpKeyHelper.DecryptBytes(encrypted, secretText, "wrong"));
+            Assert.ThrowsAny<PgpException>(() => PgpKeyHelper.DecryptBytes(encrypted, secretText, "wrong"));
             Assert.NotNull(PgpKeyHelper.ExtractPrivateKey(secretText, "pass"));
+
+            // A 128-bit RSA key cannot hold the session key, so encryption fails.
+            var random = new SecureRandom();
+            var modulus = Org.BouncyCastle.Math.BigInteger.ProbablePrime(64, random).Multiply(Org.BouncyCastle.Math.BigInteger.ProbablePrime(64, random));
+            var tooSmall = new PgpPublicKey(PublicKeyAlgorithmTag.RsaGeneral, new RsaKeyParameters(false, modulus, Org.BouncyCastle.Math.BigInteger.ValueOf(65537)), DateTime.UtcNow);
+            Assert.ThrowsAny<PgpException>(() => PgpKeyHelper.EncryptFile(Path.Combine(dir, "in"), Path.Combine(dir, "out2"), tooSmall, true, true));
         }
         finally
         {

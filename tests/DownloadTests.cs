@@ -45,6 +45,20 @@ public class DownloadTests
         }
     }
 
+    [Fact]
+    public void DocumentThatIsNotJson_StopsWithTheMissingVersionMessage()
+    {
+        using (var install = new Install())
+        {
+            File.WriteAllText(Path.Combine(install.Server, "version"), "<html>moved</html>");
+            install.StartServer();
+            Launcher launcher = install.Start();
+            launcher.WaitFor("txtStatus: Пришёл ответ от сервера, но мы не нашли там версию игры.");
+            launcher.Send("quit");
+            Assert.Equal(0, launcher.WaitForExit(3));
+        }
+    }
+
     [Theory]
     [InlineData(Install.ToolFile, false)]
     [InlineData(Install.ToolFile, true)]

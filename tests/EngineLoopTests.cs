@@ -127,20 +127,54 @@ public class EngineLoopTests : IDisposable
     }
 
     [Fact]
-    public void Download_Paused_ResumesFromTheBytesOnDisk_OrIsResetDeletingTheTempFile()
+    public void Download_PausedWhileARestartWaits_StaysPaused()
     {
-        byte[] file = RandomBytes(300000);
+        var events = new List<DEvent>();
+        HttpDownloader downloader = NewDownloader(18091, events);
+
+        downloader.Start(true);
+        Assert.True(Engine.RunUntil(() => events.Contains(DEvent.RestartAfterError), 10));
+        downloader.Pause();
+        Engine.RunUntil(() => false, 6);
+
+        Assert.Equal(DState.Paused, downloader.GetState());
+        Assert.Equal(new[] { DEvent.Started, DEvent.Started, DEvent.RestartAfterError, DEvent.Paused }, events.ToArray());
+    }
+
+    /// <summary>
+    /// Serves data.bin of random bytes from the folder served: the update server stand-in slowed to 100000 bytes per
+    /// second, or Python's own file server, which ignores Range.
+    /// </summary>
+    private Process Serve(byte[] file, bool rangeIgnored = false)
+    {
         string served = Path.Combine(dir, "served");
         Directory.CreateDirectory(served);
         File.WriteAllBytes(Path.Combine(served, "data.bin"), file);
-        var server = Process.Start(new ProcessStartInfo("python3", string.Format("\"{0}\" \"{1}\" {2} 100000", Path.Combine(Install.Repo, "stubs", "server.py"), served, Port))
+        string arguments = rangeIgnored
+            ? string.Format("-u -m http.server {0} --bind 127.0.0.1 --directory \"{1}\"", Port, served)
+            : string.Format("\"{0}\" \"{1}\" {2} 100000", Path.Combine(Install.Repo, "stubs", "server.py"), served, Port);
+        var server = Process.Start(new ProcessStartInfo("python3", arguments)
         {
             UseShellExecute = false,
             RedirectStandardOutput = true,
         });
+        Assert.StartsWith("serving", server.StandardOutput.ReadLine(), StringComparison.OrdinalIgnoreCase);
+        return server;
+    }
+
+    private static void Stop(Process server)
+    {
+        server.Kill();
+        server.WaitForExit();
+    }
+
+    [Fact]
+    public void Download_Paused_ResumesFromTheBytesOnDisk_OrIsResetDeletingTheTempFile()
+    {
+        byte[] file = RandomBytes(300000);
+        Process server = Serve(file);
         try
         {
-            Assert.StartsWith("serving", server.StandardOutput.ReadLine());
             var events = new List<DEvent>();
             HttpDownloader downloader = NewDownloader(Port, events);
             var received = new List<long>();
@@ -177,8 +211,33 @@ public class EngineLoopTests : IDisposable
         }
         finally
         {
-            server.Kill();
-            server.WaitForExit();
+            Stop(server);
+        }
+    }
+
+    [Fact]
+    public void Download_ResumedFromAServerThatIgnoresRange_StartsOverAndGetsTheWholeFile()
+    {
+        byte[] file = RandomBytes(300000);
+        Process server = Serve(file);
+        try
+        {
+            var events = new List<DEvent>();
+            HttpDownloader downloader = NewDownloader(Port, events);
+            downloader.Start(true);
+            Assert.True(Engine.RunUntil(() => downloader.GetProgressBytes() >= 60000, 10));
+            downloader.Pause();
+            Stop(server);
+            server = Serve(file, true);
+            downloader.Start(true);
+            Assert.True(Engine.RunUntil(() => downloader.GetState() == DState.Success, 15));
+
+            Assert.Equal(new[] { DEvent.Started, DEvent.Paused, DEvent.Started, DEvent.Stopped, DEvent.Started, DEvent.Success }, events.ToArray());
+            Assert.Equal(file, File.ReadAllBytes(downloader.GetTempFilePath()));
+        }
+        finally
+        {
+            Stop(server);
         }
     }
 
@@ -257,13 +316,32 @@ public class EngineLoopTests : IDisposable
         Assert.Equal(SevenZExtractor.EState.Default, extractor.State);
     }
 
+    [Fact]
+    public void Extraction_OfAnArchiveWhoseInfoCannotBeRead_ReportsBadInfo_AndLeavesTheTargetAlone()
+    {
+        string archive = Path.Combine(dir, "data.7z"), target = Path.Combine(dir, "out");
+        File.WriteAllText(archive, "not an archive");
+        Directory.CreateDirectory(target);
+        File.WriteAllText(Path.Combine(target, "kept.txt"), "kept");
+        var extractor = new SevenZExtractor(archive, target);
+        var events = new List<XEvent>();
+        extractor.OnStatusUpdated += (x, e) => events.Add(e);
+
+        extractor.Start();
+        Engine.RunUntil(() => false, 2);
+
+        Assert.Equal(new[] { XEvent.Started, XEvent.Error }, events.ToArray());
+        Assert.Equal(SevenZExtractor.EErrorType.BadInfo, extractor.ErrorType);
+        Assert.True(File.Exists(Path.Combine(target, "kept.txt")));
+    }
+
     // MARK: - FilePatcher
 
     [Theory]
     [InlineData(0, "", PState.Success, PError.Default)]
     [InlineData(2, "", PState.Error, PError.PatchNotExists)]
     [InlineData(12, "check oldPath data error!", PState.Error, PError.OldNotExists)]
-    [InlineData(12, "oldPath file can't open", PState.Error, PError.PatchedAlreadyExists)]
+    [InlineData(12, "oldPath file can't open", PState.Error, PError.OldNotExists)]
     [InlineData(12, "other", PState.Error, PError.Unknown)]
     [InlineData(110, "", PState.Error, PError.Checksum)]
     [InlineData(111, "", PState.Error, PError.DiskWrite)]
@@ -288,5 +366,25 @@ public class EngineLoopTests : IDisposable
         Assert.Equal(error, patcher.ErrorType);
         Assert.Equal(code == 0 ? "patched" : "old", File.ReadAllText(old).Trim());
         Assert.Equal(code != 0, File.Exists(diff));
+    }
+
+    [Fact]
+    public void Patching_WithoutThePatchTool_EndsInErrorAndFinishes()
+    {
+        PatcherHelperManager.Init(Path.Combine(dir, "no-tool"));
+        string old = Path.Combine(dir, "file.dat"), diff = Path.Combine(dir, "patch", "file.dat.diff");
+        Directory.CreateDirectory(Path.GetDirectoryName(diff));
+        File.WriteAllText(old, "old\n");
+        File.WriteAllText(diff, "diff\n");
+        var patcher = new FilePatcher(old, diff, Path.Combine(dir, "patch"), "file.dat");
+        int finished = 0;
+        patcher.OnFinish += p => finished++;
+
+        patcher.DoPatching();
+
+        Assert.Equal(PState.Error, patcher.State);
+        Assert.Equal(PError.Unknown, patcher.ErrorType);
+        Assert.Equal(1, finished);
+        Assert.Equal("old", File.ReadAllText(old).Trim());
     }
 }

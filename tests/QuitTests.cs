@@ -76,7 +76,7 @@ public class QuitTests
     }
 
     [Fact]
-    public void WhilePatching_TheWindowStays_AndThePatchFinishes()
+    public void WhilePatching_ThePatchStops_AndTheLauncherCloses()
     {
         using (var install = new Install())
         {
@@ -86,9 +86,10 @@ public class QuitTests
             Launcher launcher = install.Start();
             launcher.WaitFor("txtProgressText2: Применение: 0 из 5");
             launcher.Send("quit");
-            launcher.WaitFor("txtStatus: Все файлы успешно обновлены.");
-            launcher.WaitFor("game started");
+            launcher.WaitFor("txtProgressText1: Отмена применения патча.");
             Assert.Equal(0, launcher.WaitForExit());
+            Assert.False(launcher.Printed("txtStatus: Все файлы успешно обновлены."));
+            Assert.False(launcher.Printed("game started"));
         }
     }
 }

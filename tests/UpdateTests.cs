@@ -60,6 +60,24 @@ public class UpdateTests
     }
 
     [Fact]
+    public void DiskFullDuringTheDownload_ShowsTheError_AndTheLauncherCloses()
+    {
+        using (Install install = NewerLauncherOnTheServer())
+        {
+            // No file may grow past 512 KiB (sh counts 512-byte blocks), as on a disk that fills up during the 7 MB download.
+            string limited = Path.Combine(install.Content, "limited");
+            File.WriteAllText(limited, "#!/bin/sh\ntrap '' XFSZ\nulimit -f 1024\nexec ./" + Install.LauncherExe + "\n");
+            Install.Run("chmod", "+x \"" + limited + "\"");
+            install.StartServer();
+            Launcher launcher = install.Start(limited);
+            launcher.WaitFor("txtProgressText1: Произошло непредвиденное событие.");
+            launcher.WaitFor("txtStatus: Попробуйте проверить наличие интернет соединения, и попробывать продолжить загрузку.");
+            launcher.Send("quit");
+            Assert.Equal(0, launcher.WaitForExit());
+        }
+    }
+
+    [Fact]
     public void ServerStoppedMidDownload_ReconnectsWhenItIsBack_AndTheUpdateCompletes()
     {
         using (Install install = NewerLauncherOnTheServer())

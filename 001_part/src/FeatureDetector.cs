@@ -10,8 +10,8 @@ internal static class FeatureDetector
 		try
 		{
 			// Type.GetType without an assembly name searches only the calling assembly and
-			// mscorlib.
-			FeatureDetector.isAvailable = (Type.GetType("UnityEngine.Advertisements.Advertisement") != null);
+			// mscorlib, so the name of the assembly that holds the type is given.
+			FeatureDetector.isAvailable = (Type.GetType("UnityEngine.Advertisements.Advertisement, UnityEngine.Advertisements") != null);
 		}
 		catch
 		{

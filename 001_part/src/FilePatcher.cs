@@ -173,6 +173,12 @@ public class FilePatcher
             errorText = capture.StandardError.ToString().Trim();
             num = process.ExitCode;
         }
+        catch (Exception e)
+        {
+            // The tool could not be started (or the wait was interrupted): num stays -1, which is
+            // reported as an Unknown error, so OnFinish still fires.
+            errorText = e.Message;
+        }
         finally
         {
             process.Close();
@@ -221,7 +227,7 @@ public class FilePatcher
                     }
                     else if (errorText == "oldPath file can't open")
                     {
-                        errorType = PatcherHelper.EErrorType.PatchedAlreadyExists;
+                        errorType = PatcherHelper.EErrorType.OldNotExists;
                     }
                     else
                     {
@@ -255,6 +261,6 @@ public class FilePatcher
 
     public override string ToString()
     {
-        return "File Path : " + fullPathFileOld + " Patch Path : " + patchPath + " Patched File Path : " + patchedFileName + " State : ";
+        return "File Path : " + fullPathFileOld + " Patch Path : " + patchPath + " Patched File Path : " + patchedFileName + " State : " + state;
     }
 }

@@ -177,8 +177,8 @@ internal sealed class HttpDownloader
 		}
 		catch
 		{
-			// A failed write pauses with FileStreamingError; the abort makes DownloadRoutine see a
-			// non-Downloading state, so no retry follows.
+			// A failed write pauses with FileStreamingError and reports Error; the abort makes
+			// DownloadRoutine see a non-Downloading state, so no retry follows.
 			if (this.request != null)
 			{
 				Debug.Log("Write file error!!!!!!!!!!");
@@ -186,6 +186,21 @@ internal sealed class HttpDownloader
 				this.state = HttpDownloader.DownloadState.Paused;
 				this.request.Abort();
 			}
+			// The bytes the stream still holds can't be written either, so every later close would
+			// throw; it is closed now (its handle is released even when that throws).
+			try
+			{
+				this.CloseFileStream();
+			}
+			catch
+			{
+				this.fileStream = null;
+			}
+			if (this.OnStatusChanged != null)
+			{
+				this.OnStatusChanged(this, HttpDownloader.DownloadEvent.Error);
+			}
+			return false;
 		}
 		if (this.OnProgress != null)
 		{
@@ -210,6 +225,11 @@ internal sealed class HttpDownloader
 				this.fileStream = null;
 			}
 		}
+		else
+		{
+			// Kept here: the request and its handler are disposed once DownloadRoutine ends.
+			this.text = this.request.downloadHandler.text;
+		}
 		this.state = HttpDownloader.DownloadState.Success;
 		if (this.OnCompleted != null)
 		{
@@ -228,7 +248,7 @@ internal sealed class HttpDownloader
 			Debug.LogError(string.Format("[FileDownloader ({0})] cannot get text in file downloader! use it for small text files only (filePath: {1})", this.GetStorageMode(), this.GetTempFilePath()));
 			return string.Empty;
 		}
-		return this.request.downloadHandler.text;
+		return this.text;
 	}
 
 	/// <summary>
@@ -300,10 +320,12 @@ internal sealed class HttpDownloader
 			this.lastDownloadedBytes = this.downloadedBytes;
 			this.speedSamples.Clear();
 			this.state = HttpDownloader.DownloadState.Downloading;
-			// Stops any earlier routine so only one request and one sampler run per downloader.
+			// Stops any earlier routine so only one request and one sampler run per downloader; a
+			// stopped routine never leaves its using block, so its request is disposed here.
 			if (this.downloadCoroutine != null)
 			{
 				FileDownloaderManager.Instance.StopCoroutine(this.downloadCoroutine);
+				this.request.Dispose();
 			}
 			this.downloadCoroutine = FileDownloaderManager.Instance.StartCoroutine(this.DownloadRoutine());
 			if (this.speedCoroutine != null)
@@ -407,7 +429,9 @@ internal sealed class HttpDownloader
 			}
 			if (this.GetStorageMode() != HttpDownloader.StorageMode.NoFileStreaming && !this.HasTotalSize() && this.isRequesting && this.request.GetResponseHeaders() != null && this.request.GetResponseHeaders().ContainsKey("Content-Range"))
 			{
-				this.totalBytes = Convert.ToInt64(this.request.GetResponseHeader("Content-Range"));
+				// "bytes 40000-299999/300000": the total length follows the slash.
+				string contentRange = this.request.GetResponseHeader("Content-Range");
+				this.totalBytes = Convert.ToInt64(contentRange.Substring(contentRange.LastIndexOf('/') + 1));
 				this.hasTotalSize = true;
 				Debug.Log(string.Format("[Get content range:tmp] ContentRange:{0} -> {1} ({2})", FileOperations.xc((float)this.totalBytes), this.totalBytes, this.GetFileName()));
 			}
@@ -426,15 +450,18 @@ internal sealed class HttpDownloader
 
 	public void Pause()
 	{
-		// Acts only while a request is in flight; otherwise the call does nothing.
+		// Acts while a request is in flight or a restart is pending; otherwise the call does nothing.
 		if (this.state == HttpDownloader.DownloadState.Downloading || this.state == HttpDownloader.DownloadState.DelayedRestart)
 		{
-			if (this.isRequesting)
+			if (this.isRequesting || this.state == HttpDownloader.DownloadState.DelayedRestart)
 			{
 				this.StopTimeout();
 				this.StopDelayedRestart();
+				if (this.isRequesting)
+				{
+					this.request.Abort();
+				}
 				this.isRequesting = false;
-				this.request.Abort();
 				this.state = HttpDownloader.DownloadState.Paused;
 				if (this.OnStatusChanged != null)
 				{
@@ -468,13 +495,12 @@ internal sealed class HttpDownloader
 		this.downloadedBytes = 0L;
 		this.speedSamples.Clear();
 		// While a request is in flight, it is aborted and the state goes to Default; the temp file
-		// is deleted only when no request is running.
+		// is deleted either way, so a later Start begins an empty file at range 0.
 		if (this.isRequesting)
 		{
 			this.state = HttpDownloader.DownloadState.Default;
 			this.isRequesting = false;
 			this.request.Abort();
-			return;
 		}
 		this.DeleteTempFile();
 	}
@@ -621,6 +647,8 @@ internal sealed class HttpDownloader
 
 	private string fileName;
 
+	private string text;
+
 	private Coroutine downloadCoroutine;
 
 	private Coroutine speedCoroutine;
@@ -698,11 +726,12 @@ internal sealed class HttpDownloader
 
 		protected override bool ReceiveData(byte[] data, int dataLength)
 		{
-			// When resuming from a nonzero offset, a response without Content-Range would resend
-			// the file from the start; the request is stopped and restarted instead. Returning
-			// false makes UnityWebRequest stop the transfer.
+			// When resuming from a nonzero offset, a response without Content-Range resends the
+			// file from the start; the bytes on disk are dropped and the download restarts from 0.
+			// Returning false makes UnityWebRequest stop the transfer.
 			if (this.contentRange != 0L && !this.webRequest.GetResponseHeaders().ContainsKey("Content-Range"))
 			{
+				this.downloader.Reset();
 				this.downloader.Restart();
 				return false;
 			}

@@ -2044,7 +2044,7 @@ public class Main : MonoBehaviour
                 pbPrimary.val = 1f;
                 TaskbarProgress(1f);
                 Window.Taskbar.SetProgressColor(Window.TaskbarColor.Red);
-                StatusMessage("Во время процесса обновления произошла ошибка, обновление невозможно завершить." + PatcherHelper.ErrorDesc(obj.ErrorType), EStatus.Default);
+                StatusMessage("Во время процесса обновления произошла ошибка, обновление невозможно завершить." + PatcherHelper.ErrorDesc(obj.ErrorType), EStatus.Error);
                 break;
 
             case PatcherHelper.EEventType.FilePatchingStarted:
@@ -2405,6 +2405,7 @@ public class Main : MonoBehaviour
                         Instance.StopUnpackingAndExit();
                         return false;
                     case OperationStep.applyingPatch:
+                        Instance.StopApplyingPatchAndExit();
                         return false;
                     case OperationStep.swappingPatchedFolder:
                         Instance.quitAfterSwap = true;

@@ -96,9 +96,9 @@ public class PatcherHelper
             case EErrorType.FilePatchingError:
                 return " Не удалось заменить файл игры.";
             case EErrorType.OldNotExists:
-                return " Исходный файл игры повреждён.";
+                return " Исходный файл игры не открывается или повреждён.";
             case EErrorType.PatchedAlreadyExists:
-                return " Исходный файл игры не открывается.";
+                return " Обновлённый файл уже существует.";
             case EErrorType.PatchNotExists:
                 return " Файл патча не найден.";
             case EErrorType.Unknown:

@@ -122,6 +122,7 @@ internal sealed class PgpKeyHelper
                 UnityEngine.Debug.LogError(inner.Message);
                 UnityEngine.Debug.LogError(inner.StackTrace);
             }
+            throw;
         }
     }
 
@@ -144,7 +145,6 @@ internal sealed class PgpKeyHelper
         MemoryStream output;
         PgpObjectFactory factory;
         PgpEncryptedDataList dataList;
-        byte[] fallback = Encoding.ASCII.GetBytes(StringDecoder.amx(1200111067));
         Stream keyStream = OpenUtf8Stream(keyText);
         input = new MemoryStream(data);
         input = PgpUtilities.GetDecoderStream(input);
@@ -206,7 +206,7 @@ internal sealed class PgpKeyHelper
         }
         catch (Exception)
         {
-            return fallback;
+            throw;
         }
     }
 

@@ -93,7 +93,9 @@ public class SevenZExtractor
     public ulong BytesProcessed { get { return BytesRead + BytesWritten; } }
     public ulong BytesProcessedTotal { get { return BytesReadTotal + BytesWrittenTotal; } }
 
-    private bool workerDidTerminate;
+    // Volatile and set last by the worker, so the monitor that sees it also sees the state and
+    // event set before it.
+    private volatile bool workerDidTerminate;
     private bool workerDidRequestStop;
 
     private Coroutine coroutineProgressMonitoring;
@@ -168,6 +170,7 @@ public class SevenZExtractor
             state = EState.Default;
             errorType = EErrorType.BadInfo;
             OnStatusUpdated?.Invoke(this, EEventType.Error);
+            return;
         }
 
         extractionThread = new Thread(ThreadExtraction);
@@ -190,9 +193,10 @@ public class SevenZExtractor
         }
 
         // Both flags are set so the monitor finalizes as Cancelling at once; the worker later
-        // replaces this with Default/Stopped once the native call returns.
-        SevenZipNative.sevenZcancel();
+        // replaces this with Default/Stopped once the native call returns. The stop request is
+        // set before the cancel, so a native call ended by it is never taken for a success.
         workerDidRequestStop = true;
+        SevenZipNative.sevenZcancel();
         workerDidTerminate = true;
         deferredDHStatus = EState.Cancelling;
         deferredDHEvent = EEventType.Cancelled;
@@ -209,10 +213,12 @@ public class SevenZExtractor
             return;
         }
 
+        // Thread.Abort cannot interrupt the native call, so the plugin is told to cancel as well;
+        // Abort gives no flush, and the folder is deleted right after so a half-written
+        // extraction is not left behind.
+        SevenZipNative.sevenZcancel();
         if (extractionThread != null)
         {
-            // Thread.Abort gives no flush; the folder is deleted right after so a half-written
-            // extraction is not left behind.
             extractionThread.Abort();
         }
         workerDidTerminate = true;
@@ -333,9 +339,9 @@ public class SevenZExtractor
             if (!workerDidRequestStop)
             {
                 logText("Завершился поток распаковки, а также процесс распаковки.");
-                workerDidTerminate = true;
                 deferredDHStatus = EState.Success;
                 deferredDHEvent = EEventType.Success;
+                workerDidTerminate = true;
             }
             else
             {
@@ -343,9 +349,9 @@ public class SevenZExtractor
                 logText("Распаковка остановлена. Удаляем папку с распаковкой...");
                 DeleteExtractToFolder();
                 workerDidRequestStop = false;
-                workerDidTerminate = true;
                 deferredDHStatus = EState.Default;
                 deferredDHEvent = EEventType.Stopped;
+                workerDidTerminate = true;
             }
         }
         else
@@ -362,9 +368,9 @@ public class SevenZExtractor
 
             // Every non-success code, including the data error, is reported as DiskWrite.
             errorType = EErrorType.DiskWrite;
-            workerDidTerminate = true;
             deferredDHStatus = EState.Default;
             deferredDHEvent = EEventType.Error;
+            workerDidTerminate = true;
         }
     }
 

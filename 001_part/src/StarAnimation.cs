@@ -35,8 +35,8 @@ public class StarAnimation : MonoBehaviour
 
     void Update()
     {
-        imageStarOut.transform.localRotation *= Quaternion.Euler(Vector3.back * Time.deltaTime * rateRotatingIn);
-        imageStarIn.transform.localRotation *= Quaternion.Euler(Vector3.back * Time.deltaTime * rateRotatingOut);
+        imageStarOut.transform.localRotation *= Quaternion.Euler(Vector3.back * Time.deltaTime * rateRotatingOut);
+        imageStarIn.transform.localRotation *= Quaternion.Euler(Vector3.back * Time.deltaTime * rateRotatingIn);
 
         // Sine mapped to 0..1, then to 0.25..1 with rateScaling 0.75, so the lit bits never shrink
         // below a quarter size.

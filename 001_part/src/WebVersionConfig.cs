@@ -19,8 +19,13 @@ public class WebVersionConfig {
     public static WebVersionConfig current;
 
     public static bool Init(string jsonString) {
-        current = JsonUtility.FromJson<WebVersionConfig>(jsonString);
-        if (current.versionLauncherLatest == 0) {
+        // A document that is not JSON, or is empty, is reported as one without a version.
+        try {
+            current = JsonUtility.FromJson<WebVersionConfig>(jsonString);
+        } catch (System.ArgumentException) {
+            current = null;
+        }
+        if (current == null || current.versionLauncherLatest == 0) {
             Main.Instance.StatusMessage("Пришёл ответ от сервера, но мы не нашли там версию игры.", Main.EStatus.Error);
             return false;
         }
