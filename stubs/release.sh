@@ -18,10 +18,10 @@ tool=1200106117      # the patch tool
 gamedir=1200106868   # the game folder
 gameexe=1200106204   # the game's executable
 repair=1200106090    # the repair kit config's suffix
-starter_exe=$(sed -n 's/.*"\([^"]*\.exe\)".*/\1/p' "$repo/002_Start/src/Program.cs")
+starter_exe=$(sed -n 's/.*"\([^"]*\.exe\)".*/\1/p' "$repo/Start/src/Program.cs")
 
 dotnet build "$repo/stubs/Player/Player.csproj" -c Release -o "$out/build/player" -nologo -v q
-dotnet build "$repo/002_Start/Start.csproj" -c Release -o "$out/build/start" -nologo -v q
+dotnet build "$repo/Start/Start.csproj" -c Release -o "$out/build/start" -nologo -v q
 mkbundle --simple --machine-config /etc/mono/4.5/machine.config --config /etc/mono/config --deps \
     -L "$out/build/player" -L /usr/lib/mono/4.5 -o "$out/build/$exe" "$out/build/player/Player.exe" >/dev/null
 

@@ -8,7 +8,7 @@ public class StarterTests
     [Fact]
     public void Starter_RunsTheLauncherFromItsFolder_AndExitsZeroWhenItIsAbsent()
     {
-        string name = Regex.Match(File.ReadAllText(Path.Combine(Install.Repo, "002_Start", "src", "Program.cs")), "\"([^\"]+\\.exe)\"").Groups[1].Value;
+        string name = Regex.Match(File.ReadAllText(Path.Combine(Install.Repo, "Start", "src", "Program.cs")), "\"([^\"]+\\.exe)\"").Groups[1].Value;
         string dir = Path.Combine(Path.GetTempPath(), "starter-test-" + System.Guid.NewGuid().ToString("N"));
         string launcherDir = Path.Combine(dir, "Launcher");
         string starter = Path.Combine(dir, "Start.exe");
