@@ -25,7 +25,7 @@ public class CryptoTests
         var modulus = new byte[(bits + 7) / 8];
         modulus[0] = (byte)(1 << ((bits - 1) % 8));
         var cipher = new FallbackCipher(forEncryption, new KeyInfo(false, new KeyParams(1, modulus), KeyParams.ValueOf(3)));
-        Assert.Equal(input, cipher.__ncace76e1b41e0f14c2f2863f());
+        Assert.Equal(input, cipher.GetInputByteCount());
         Assert.Equal(output, cipher.GetOutputByteCount());
     }
 
@@ -33,12 +33,12 @@ public class CryptoTests
     public void FallbackCipher_EncryptsAndDecryptsABlock()
     {
         var encrypted = new byte[2];
-        Assert.Equal(2, SmallKeyCipher(true, 17).__ncace76e1b41e0f14c2f2863f(new byte[] { 65 }, 0, 1, encrypted, 0, null));
+        Assert.Equal(2, SmallKeyCipher(true, 17).ProcessBlock(new byte[] { 65 }, 0, 1, encrypted, 0, null));
         Assert.Equal(new byte[] { 0x0A, 0xE6 }, encrypted);
         var decrypted = new byte[1];
-        SmallKeyCipher(false, 2753).__ncace76e1b41e0f14c2f2863f(encrypted, 0, 2, decrypted, 0, null);
+        SmallKeyCipher(false, 2753).ProcessBlock(encrypted, 0, 2, decrypted, 0, null);
         Assert.Equal(new byte[] { 65 }, decrypted);
-        Assert.Throws<CryptographicException>(() => SmallKeyCipher(true, 17).__ncace76e1b41e0f14c2f2863f(new byte[2], 0, 2, encrypted, 0, null));
+        Assert.Throws<CryptographicException>(() => SmallKeyCipher(true, 17).ProcessBlock(new byte[2], 0, 2, encrypted, 0, null));
     }
 
     [Fact]

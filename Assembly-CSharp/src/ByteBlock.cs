@@ -1,6 +1,6 @@
 using System;
 
-internal sealed class ByteBlock : ValueBase2
+internal sealed class ByteBlock : CipherParameters
 {
     private readonly byte[] data;
 

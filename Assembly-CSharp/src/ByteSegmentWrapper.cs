@@ -1,12 +1,12 @@
 using System;
 
-internal sealed class ByteSegmentWrapper : ValueBase2
+internal sealed class ByteSegmentWrapper : CipherParameters
 {
-    public ByteSegmentWrapper(ValueBase2 entropy, byte[] psk) : this(entropy, psk, 0, psk.Length)
+    public ByteSegmentWrapper(CipherParameters entropy, byte[] psk) : this(entropy, psk, 0, psk.Length)
     {
     }
 
-    public ByteSegmentWrapper(ValueBase2 entropy, byte[] psk, int offset, int length)
+    public ByteSegmentWrapper(CipherParameters entropy, byte[] psk, int offset, int length)
     {
         if (entropy == null)
         {
@@ -25,7 +25,7 @@ internal sealed class ByteSegmentWrapper : ValueBase2
         Array.Copy(psk, offset, bytes, 0, length);
     }
 
-    private readonly ValueBase2 inner;
+    private readonly CipherParameters inner;
 
     private readonly byte[] bytes;
 
@@ -35,7 +35,7 @@ internal sealed class ByteSegmentWrapper : ValueBase2
         return (byte[])bytes.Clone();
     }
 
-    public ValueBase2 Inner()
+    public CipherParameters Inner()
     {
         return inner;
     }

@@ -1,8 +1,7 @@
 using System.IO;
 
 /// <summary>
-/// The stream SourceReader reads from. The obfuscated name stands for several stream members,
-/// told apart by their parameters.
+/// The stream SourceReader reads from.
 /// </summary>
 internal abstract class ByteStreamBase
 {
@@ -18,25 +17,25 @@ internal abstract class ByteStreamBase
     /// <summary>
     /// Reads one byte, or -1 at the end of the data.
     /// </summary>
-    public abstract int __nbe8c9dc59effacf39b928099();
+    public abstract int ReadByte();
 
     /// <summary>
     /// Reads up to count bytes into buffer at offset; returns how many were read, 0 at the end.
     /// </summary>
-    public abstract int __nbe8c9dc59effacf39b928099(byte[] buffer, int offset, int count);
+    public abstract int Read(byte[] buffer, int offset, int count);
 
     /// <summary>
     /// Moves to a position relative to origin and returns the new position.
     /// </summary>
-    public abstract long __nbe8c9dc59effacf39b928099(long offset, SeekOrigin origin);
+    public abstract long Seek(long offset, SeekOrigin origin);
 
     /// <summary>
     /// Sets the position.
     /// </summary>
-    public abstract void __nbe8c9dc59effacf39b928099(long position);
+    public abstract void SetPosition(long position);
 
     /// <summary>
     /// Gets the position.
     /// </summary>
-    public abstract long __n3950ca0e51cfb99f9042c7c1();
+    public abstract long GetPosition();
 }

@@ -6,7 +6,7 @@ using System.Security.Cryptography;
 /// </summary>
 internal interface Cipher
 {
-    int __ncace76e1b41e0f14c2f2863f();
+    int GetInputByteCount();
 
     int GetOutputByteCount();
 
@@ -14,5 +14,5 @@ internal interface Cipher
     /// Processes inputCount bytes (at most one input block) into output at outputOffset and returns
     /// the number of bytes written.
     /// </summary>
-    int __ncace76e1b41e0f14c2f2863f(byte[] input, int inputOffset, int inputCount, byte[] output, int outputOffset, RandomNumberGenerator random);
+    int ProcessBlock(byte[] input, int inputOffset, int inputCount, byte[] output, int outputOffset, RandomNumberGenerator random);
 }

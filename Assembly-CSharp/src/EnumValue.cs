@@ -2,30 +2,30 @@ using System;
 
 internal sealed class EnumValue : ValueBase
 {
-    private Enum TypeCode;
+    private Enum enumValue;
 
     public EnumValue()
         : base(15)
     {
     }
 
-    public EnumValue(Enum typeCode)
+    public EnumValue(Enum value)
         : this()
     {
         // A null argument falls back to FallbackKind.Value, so this constructor never leaves
-        // TypeCode null.
-        TypeCode = typeCode ?? (Enum)FallbackKind.Value;
+        // enumValue null.
+        enumValue = value ?? FallbackKind.Value;
     }
 
     public Enum GetEnumValue()
     {
-        return TypeCode;
+        return enumValue;
     }
 
-    public void SetEnumValue(Enum typeCode)
+    public void SetEnumValue(Enum value)
     {
-        if (typeCode == null) { throw new ArgumentException(); }
-        TypeCode = typeCode;
+        if (value == null) { throw new ArgumentException(); }
+        enumValue = value;
     }
 
     private enum FallbackKind
@@ -40,7 +40,7 @@ internal sealed class EnumValue : ValueBase
 
     public override void BoxedValue(object value)
     {
-        // Parses the text form of value as the current enum type, so TypeCode must already be set.
+        // Parses the text form of value as the current enum type, so enumValue must already be set.
         SetEnumValue((Enum)Enum.Parse(GetEnumValue().GetType(), value.ToString()));
     }
 
@@ -50,45 +50,44 @@ internal sealed class EnumValue : ValueBase
         // before the throw.
         SetFlags(other.GetFlags());
         // The type number picks the cast below; unknown numbers throw ArgumentOutOfRangeException.
-        var u = other.GetKind();
-        switch (u)
+        switch (other.GetKind())
         {
             case 15:
                 // The target keeps its current enum type; only the value is taken from other.
-                var underlyingType = TypeCode.GetType();
-                var typeCode = ((EnumValue)other).GetEnumValue();
-                if (typeCode.GetType() == underlyingType)
-                    SetEnumValue(typeCode); // Already a cast typecode
+                var enumType = enumValue.GetType();
+                var sourceValue = ((EnumValue)other).GetEnumValue();
+                if (sourceValue.GetType() == enumType)
+                    SetEnumValue(sourceValue); // Already a cast typecode
                 else
-                    SetEnumValue((Enum)Enum.ToObject(underlyingType, typeCode)); // Re-cast into underlying type
+                    SetEnumValue((Enum)Enum.ToObject(enumType, sourceValue)); // Re-cast into underlying type
                 break;
             case 6:
                 // Enum.ToObject maps true to 1 and false to 0.
-                SetEnumValue((Enum)Enum.ToObject(TypeCode.GetType(), ((BoolValue)other).GetValue()));
+                SetEnumValue((Enum)Enum.ToObject(enumValue.GetType(), ((BoolValue)other).GetValue()));
                 break;
             case 16:
-                SetEnumValue((Enum)Enum.ToObject(TypeCode.GetType(), ((ShortValue)other).GetValue()));
+                SetEnumValue((Enum)Enum.ToObject(enumValue.GetType(), ((ShortValue)other).GetValue()));
                 break;
             case 26:
-                SetEnumValue((Enum)Enum.ToObject(TypeCode.GetType(), ((UInt64Value)other).GetValue()));
+                SetEnumValue((Enum)Enum.ToObject(enumValue.GetType(), ((UInt64Value)other).GetValue()));
                 break;
             case 25:
-                SetEnumValue((Enum)Enum.ToObject(TypeCode.GetType(), ((LongValue)other).GetValue()));
+                SetEnumValue((Enum)Enum.ToObject(enumValue.GetType(), ((LongValue)other).GetValue()));
                 break;
             case 10:
-                SetEnumValue((Enum)Enum.ToObject(TypeCode.GetType(), ((ByteValue)other).GetValue()));
+                SetEnumValue((Enum)Enum.ToObject(enumValue.GetType(), ((ByteValue)other).GetValue()));
                 break;
             case 23:
-                SetEnumValue((Enum)Enum.ToObject(TypeCode.GetType(), ((UnsignedValue)other).GetValue()));
+                SetEnumValue((Enum)Enum.ToObject(enumValue.GetType(), ((UnsignedValue)other).GetValue()));
                 break;
             case 19:
-                SetEnumValue((Enum)Enum.ToObject(TypeCode.GetType(), ((UShortValue)other).GetValue()));
+                SetEnumValue((Enum)Enum.ToObject(enumValue.GetType(), ((UShortValue)other).GetValue()));
                 break;
             case 21:
-                SetEnumValue((Enum)Enum.ToObject(TypeCode.GetType(), ((IntValue)other).GetValue()));
+                SetEnumValue((Enum)Enum.ToObject(enumValue.GetType(), ((IntValue)other).GetValue()));
                 break;
             case 8:
-                SetEnumValue((Enum)Enum.ToObject(TypeCode.GetType(), ((SByteValue)other).Value()));
+                SetEnumValue((Enum)Enum.ToObject(enumValue.GetType(), ((SByteValue)other).Value()));
                 break;
             default:
                 throw new ArgumentOutOfRangeException();
@@ -98,10 +97,9 @@ internal sealed class EnumValue : ValueBase
 
     public override ValueBase Clone()
     {
-        var typeCode = this.TypeCode;
-        // Goes through the constructor, so a null TypeCode clones as FallbackKind.Value.
-        var pfObj = new EnumValue(typeCode);
-        pfObj.SetFlags(GetFlags());
-        return pfObj;
+        // Goes through the constructor, so a null enumValue clones as FallbackKind.Value.
+        var copy = new EnumValue(enumValue);
+        copy.SetFlags(GetFlags());
+        return copy;
     }
 }

@@ -20,7 +20,7 @@ internal sealed class FallbackCipher :
         this.keyInfo = key;
         this.usePrimaryOnly = primaryOnly;
         this.usePrimaryOnly = true;
-        int keySize = key.bta().bqb();
+        int keySize = key.GetModulus().BitLength();
         this.inputBlockSize = ComputeInputBlockSize(keySize, forEncryption);
         this.outputBlockSize = ComputeOutputBlockSize(keySize, forEncryption);
     }
@@ -30,7 +30,7 @@ internal sealed class FallbackCipher :
         return encrypting;
     }
 
-    public int __ncace76e1b41e0f14c2f2863f()
+    public int GetInputByteCount()
     {
         return inputBlockSize;
     }
@@ -64,23 +64,22 @@ internal sealed class FallbackCipher :
         }
     }
 
-    public int __ncace76e1b41e0f14c2f2863f(byte[] input, int inputOffset, int inputCount, byte[] output, int outputOffset, RandomNumberGenerator random)
+    public int ProcessBlock(byte[] input, int inputOffset, int inputCount, byte[] output, int outputOffset, RandomNumberGenerator random)
     {
         EnsureInitialized();
         Slot current = slot;
         try {
-            return current.cipher.__ncace76e1b41e0f14c2f2863f(input, inputOffset, inputCount, output, outputOffset, random);
+            return current.cipher.ProcessBlock(input, inputOffset, inputCount, output, outputOffset, random);
         } catch when (current.isFallback) {
             SwitchToPrimary();
             current = slot;
         }
-        return current.cipher.__ncace76e1b41e0f14c2f2863f(input, inputOffset, inputCount, output, outputOffset, random);
+        return current.cipher.ProcessBlock(input, inputOffset, inputCount, output, outputOffset, random);
     }
 
     private void SwitchToPrimary()
     {
-        object lockObject = syncRoot;
-        lock (lockObject)
+        lock (syncRoot)
         {
             Slot current = slot;
             if (!current.isFallback)
@@ -117,8 +116,7 @@ internal sealed class FallbackCipher :
         {
             return;
         }
-        object lockObject = syncRoot;
-        lock (lockObject)
+        lock (syncRoot)
         {
             if (initialized)
             {
@@ -161,7 +159,7 @@ internal sealed class FallbackCipher :
 
     protected Cipher CreateFallback(bool forEncryption, KeyInfo key)
     {
-        return FallbackFactory.atp(forEncryption, key);
+        return FallbackFactory.Create(forEncryption, key);
     }
 
     public void Dispose()

@@ -4,7 +4,7 @@ internal static class FallbackFactory
     /// The platform cipher FallbackCipher tries before PrimaryCipher; there is none here, so null,
     /// and FallbackCipher uses PrimaryCipher.
     /// </summary>
-    public static Cipher atp(bool forEncryption, KeyInfo key)
+    public static Cipher Create(bool forEncryption, KeyInfo key)
     {
         return null;
     }

@@ -45,16 +45,16 @@ internal sealed class FloatValue : ValueBase
                 SetValue(((FloatValue)source).GetValue());
                 break;
             case 21:
-                SetValue((float)((UnsignedValue)source).GetValue());
+                SetValue(((UnsignedValue)source).GetValue());
                 break;
             case 6:
-                SetValue((float)((ShortValue)source).GetValue());
+                SetValue(((ShortValue)source).GetValue());
                 break;
             case 16:
-                SetValue((float)((IntValue)source).GetValue());
+                SetValue(((IntValue)source).GetValue());
                 break;
             case 26:
-                SetValue((float)((LongValue)source).GetValue());
+                SetValue(((LongValue)source).GetValue());
                 break;
             case 19:
                 SetValue((float)((DecimalValue)source).GetValue());
@@ -63,13 +63,13 @@ internal sealed class FloatValue : ValueBase
                 SetValue((float)((DoubleValue)source).GetValue());
                 break;
             case 10:
-                SetValue((float)((UShortValue)source).GetValue());
+                SetValue(((UShortValue)source).GetValue());
                 break;
             case 23:
-                SetValue((float)((CharValue)source).GetValue());
+                SetValue(((CharValue)source).GetValue());
                 break;
             case 14:
-                SetValue((float)((ByteValue)source).GetValue());
+                SetValue(((ByteValue)source).GetValue());
                 break;
             case 15:
                 SetValue(Convert.ToSingle(((EnumValue)source).GetEnumValue()));

@@ -14,8 +14,8 @@ internal sealed class ItemCache
 		{
 			throw new System.ArgumentNullException();
 		}
-		object obj = syncRoot;
-		System.Threading.Monitor.Enter(obj);
+		object lockObject = syncRoot;
+		System.Threading.Monitor.Enter(lockObject);
 		try
 		{
 			// Map is built on first call, inside the lock.
@@ -35,7 +35,7 @@ internal sealed class ItemCache
 		}
 		finally
 		{
-			System.Threading.Monitor.Exit(obj);
+			System.Threading.Monitor.Exit(lockObject);
 		}
 	}
 }

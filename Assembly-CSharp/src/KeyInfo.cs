@@ -14,7 +14,7 @@ internal sealed class KeyInfo
         this.exponent = exponent;
     }
 
-    public KeyParams bta()
+    public KeyParams GetModulus()
     {
         return modulus;
     }

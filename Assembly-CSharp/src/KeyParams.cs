@@ -41,7 +41,7 @@ internal sealed class KeyParams
     /// <summary>
     /// The number of bits of the magnitude; 0 for zero.
     /// </summary>
-    public int bqb()
+    public int BitLength()
     {
         BigInteger magnitude = BigInteger.Abs(value);
         int bits = 0;

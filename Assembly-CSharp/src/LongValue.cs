@@ -80,16 +80,16 @@ internal sealed class LongValue : ValueBase
         {
             case 20:
                 // true becomes 1 and false becomes 0.
-                SetValue((long)System.Convert.ToByte(((BoolValue)source).GetValue()));
+                SetValue(System.Convert.ToByte(((BoolValue)source).GetValue()));
                 break;
             case 21:
-                SetValue((long)((UnsignedValue)source).GetValue());
+                SetValue(((UnsignedValue)source).GetValue());
                 break;
             case 6:
-                SetValue((long)((ShortValue)source).GetValue());
+                SetValue(((ShortValue)source).GetValue());
                 break;
             case 16:
-                SetValue((long)((IntValue)source).GetValue());
+                SetValue(((IntValue)source).GetValue());
                 break;
             case 19:
                 SetValue((long)((DecimalValue)source).GetValue());
@@ -98,13 +98,13 @@ internal sealed class LongValue : ValueBase
                 SetValue((long)((DoubleValue)source).GetValue());
                 break;
             case 10:
-                SetValue((long)((UShortValue)source).GetValue());
+                SetValue(((UShortValue)source).GetValue());
                 break;
             case 26:
                 SetValue(((LongValue)source).GetValue());
                 break;
             case 23:
-                SetValue((long)((CharValue)source).GetValue());
+                SetValue(((CharValue)source).GetValue());
                 break;
             case 15:
                 SetValue(System.Convert.ToInt64(((EnumValue)source).GetEnumValue()));
@@ -122,7 +122,7 @@ internal sealed class LongValue : ValueBase
                 SetValue((long)((FloatValue)source).GetValue());
                 break;
             case 14:
-                SetValue((long)((ByteValue)source).GetValue());
+                SetValue(((ByteValue)source).GetValue());
                 break;
             default:
                 throw new System.ArgumentOutOfRangeException();

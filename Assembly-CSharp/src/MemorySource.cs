@@ -43,7 +43,7 @@ internal sealed class MemorySource : ByteStreamBase
         }
     }
 
-    public override int __nbe8c9dc59effacf39b928099()
+    public override int ReadByte()
     {
         EnsureOpen();
         if (position >= data.Length)
@@ -53,23 +53,23 @@ internal sealed class MemorySource : ByteStreamBase
         return data[position++];
     }
 
-    public override int __nbe8c9dc59effacf39b928099(byte[] buffer, int offset, int count)
+    public override int Read(byte[] buffer, int offset, int count)
     {
         EnsureOpen();
-        int n = bso(count);
+        int n = InternalEmulateRead(count);
         Buffer.BlockCopy(data, position - n, buffer, offset, n);
         return n;
     }
 
-    public override long __nbe8c9dc59effacf39b928099(long offset, SeekOrigin origin)
+    public override long Seek(long offset, SeekOrigin origin)
     {
         EnsureOpen();
         long start = origin == SeekOrigin.Begin ? 0 : origin == SeekOrigin.Current ? position : data.Length;
-        __nbe8c9dc59effacf39b928099(start + offset);
+        SetPosition(start + offset);
         return position;
     }
 
-    public override void __nbe8c9dc59effacf39b928099(long newPosition)
+    public override void SetPosition(long newPosition)
     {
         EnsureOpen();
         if (newPosition < 0 || newPosition > int.MaxValue)
@@ -79,16 +79,16 @@ internal sealed class MemorySource : ByteStreamBase
         position = (int)newPosition;
     }
 
-    public override long __n3950ca0e51cfb99f9042c7c1()
+    public override long GetPosition()
     {
         EnsureOpen();
         return position;
     }
 
     /// <summary>
-    /// The position, for reading straight from arn().
+    /// The position, for reading straight from InternalGetBuffer().
     /// </summary>
-    public int bsq()
+    public int InternalGetPosition()
     {
         EnsureOpen();
         return position;
@@ -97,7 +97,7 @@ internal sealed class MemorySource : ByteStreamBase
     /// <summary>
     /// Moves past up to count bytes without copying them; returns how many were available.
     /// </summary>
-    public int bso(int count)
+    public int InternalEmulateRead(int count)
     {
         EnsureOpen();
         int n = data.Length - position;
@@ -116,7 +116,7 @@ internal sealed class MemorySource : ByteStreamBase
     /// <summary>
     /// The underlying array itself, not a copy.
     /// </summary>
-    public byte[] arn()
+    public byte[] InternalGetBuffer()
     {
         EnsureOpen();
         return data;
@@ -125,7 +125,7 @@ internal sealed class MemorySource : ByteStreamBase
     /// <summary>
     /// Reads a little-endian Int32; with fewer than 4 bytes left it moves to the end and throws.
     /// </summary>
-    public int arp()
+    public int InternalReadInt32()
     {
         EnsureOpen();
         int end = position + 4;

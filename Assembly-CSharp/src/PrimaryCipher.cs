@@ -15,12 +15,12 @@ internal sealed class PrimaryCipher : Cipher
     public PrimaryCipher(bool forEncryption, KeyInfo key)
     {
         this.key = key;
-        int bits = key.bta().bqb();
+        int bits = key.GetModulus().BitLength();
         inputBlockSize = forEncryption ? (bits - 1) / 8 : (bits + 7) / 8;
         outputBlockSize = forEncryption ? (bits + 7) / 8 : (bits - 1) / 8;
     }
 
-    public int __ncace76e1b41e0f14c2f2863f()
+    public int GetInputByteCount()
     {
         return inputBlockSize;
     }
@@ -35,9 +35,9 @@ internal sealed class PrimaryCipher : Cipher
     /// the modulus, or whose result does not fit the output block throws; a key without modulus
     /// (zero) takes no input at all.
     /// </summary>
-    public int __ncace76e1b41e0f14c2f2863f(byte[] input, int inputOffset, int inputCount, byte[] output, int outputOffset, RandomNumberGenerator random)
+    public int ProcessBlock(byte[] input, int inputOffset, int inputCount, byte[] output, int outputOffset, RandomNumberGenerator random)
     {
-        BigInteger modulus = key.bta().ToBigInteger();
+        BigInteger modulus = key.GetModulus().ToBigInteger();
         if (inputCount > inputBlockSize)
         {
             throw new CryptographicException();

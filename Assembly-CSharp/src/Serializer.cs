@@ -56,7 +56,7 @@ internal static class Serializer
             hash = sha.ComputeHash(message);
         }
         byte[] output = new byte[cipher.GetOutputByteCount()];
-        cipher.__ncace76e1b41e0f14c2f2863f(hash, 0, hash.Length, output, 0, random);
+        cipher.ProcessBlock(hash, 0, hash.Length, output, 0, random);
         return output;
     }
 }

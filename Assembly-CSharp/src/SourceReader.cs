@@ -92,9 +92,9 @@ internal sealed class SourceReader :
         {
             return -1;
         }
-        long position = stream.__n3950ca0e51cfb99f9042c7c1();
+        long position = stream.GetPosition();
         int value = ReadCharCode();
-        stream.__nbe8c9dc59effacf39b928099(position);
+        stream.SetPosition(position);
         return value;
     }
 
@@ -113,7 +113,7 @@ internal sealed class SourceReader :
     public byte ReadByte()
     {
         EnsureOpen();
-        int value = stream.__nbe8c9dc59effacf39b928099();
+        int value = stream.ReadByte();
         if (value == -1)
         {
             throw new Exception();
@@ -181,7 +181,7 @@ internal sealed class SourceReader :
             int bytesRead;
             int charsRead;
             int readLength = length - position > 128 ? 128 : length - position;
-            bytesRead = stream.__nbe8c9dc59effacf39b928099(charBytes, 0, readLength);
+            bytesRead = stream.Read(charBytes, 0, readLength);
             if (bytesRead == 0)
             {
                 throw new Exception();
@@ -246,17 +246,17 @@ internal sealed class SourceReader :
             if (isMemorySource)
             {
                 MemorySource memory = (MemorySource)stream;
-                int position = memory.bsq();
-                numBytes = memory.bso(numBytes);
+                int position = memory.InternalGetPosition();
+                numBytes = memory.InternalEmulateRead(numBytes);
                 if (numBytes == 0)
                 {
                     return count - charsRemaining;
                 }
-                charsRead = decoder.GetChars(memory.arn(), position, numBytes, chars, index);
+                charsRead = decoder.GetChars(memory.InternalGetBuffer(), position, numBytes, chars, index);
             }
             else
             {
-                numBytes = stream.__nbe8c9dc59effacf39b928099(charBytes, 0, numBytes);
+                numBytes = stream.Read(charBytes, 0, numBytes);
                 if (numBytes == 0)
                 {
                     return count - charsRemaining;
@@ -274,10 +274,10 @@ internal sealed class SourceReader :
         int charsRead = 0;
         int numBytes = 0;
         long savedPosition;
-        savedPosition = savedPosition = 0L;
+        savedPosition = 0L;
         if (stream.HasData())
         {
-            savedPosition = stream.__n3950ca0e51cfb99f9042c7c1();
+            savedPosition = stream.GetPosition();
         }
         if (charBytes == null)
         {
@@ -290,7 +290,7 @@ internal sealed class SourceReader :
         while (charsRead == 0)
         {
             numBytes = twoBytesPerChar ? 2 : 1;
-            int value = stream.__nbe8c9dc59effacf39b928099();
+            int value = stream.ReadByte();
             charBytes[0] = (byte)value;
             if (value == -1)
             {
@@ -298,7 +298,7 @@ internal sealed class SourceReader :
             }
             if (numBytes == 2)
             {
-                value = stream.__nbe8c9dc59effacf39b928099();
+                value = stream.ReadByte();
                 charBytes[1] = (byte)value;
                 if (value == -1)
                 {
@@ -317,7 +317,7 @@ internal sealed class SourceReader :
             {
                 if (stream.HasData())
                 {
-                    stream.__nbe8c9dc59effacf39b928099(savedPosition - stream.__n3950ca0e51cfb99f9042c7c1(), SeekOrigin.Current);
+                    stream.Seek(savedPosition - stream.GetPosition(), SeekOrigin.Current);
                 }
                 throw;
             }
@@ -362,7 +362,7 @@ internal sealed class SourceReader :
             throw new ArgumentException();
         }
         EnsureOpen();
-        return stream.__nbe8c9dc59effacf39b928099(bytes, index, count);
+        return stream.Read(bytes, index, count);
     }
 
     private void EnsureOpen()
@@ -384,7 +384,7 @@ internal sealed class SourceReader :
         int totalRead = 0;
         do
         {
-            int bytesRead = stream.__nbe8c9dc59effacf39b928099(result, totalRead, count);
+            int bytesRead = stream.Read(result, totalRead, count);
             if (bytesRead == 0)
             {
                 break;
@@ -408,7 +408,7 @@ internal sealed class SourceReader :
         int bytesRead = 0;
         if (numBytes == 1)
         {
-            bytesRead = stream.__nbe8c9dc59effacf39b928099();
+            bytesRead = stream.ReadByte();
             if (bytesRead == -1)
             {
                 throw new Exception();
@@ -418,7 +418,7 @@ internal sealed class SourceReader :
         }
         do
         {
-            bytesRead = stream.__nbe8c9dc59effacf39b928099(buffer, offset, numBytes - offset);
+            bytesRead = stream.Read(buffer, offset, numBytes - offset);
             if (bytesRead == 0)
             {
                 throw new Exception();
@@ -449,7 +449,7 @@ internal sealed class SourceReader :
     {
         if (isMemorySource)
         {
-            return ((MemorySource)stream).arp();
+            return ((MemorySource)stream).InternalReadInt32();
         }
         FillBuffer(4);
         return buffer[1] << 8 | buffer[0] | buffer[2] << 16 | buffer[3] << 24;

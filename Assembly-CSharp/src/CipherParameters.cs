@@ -1,6 +1,6 @@
 /// <summary>
 /// Common base of the byte-holding parameters (ByteBlock, ByteSegmentWrapper).
 /// </summary>
-internal abstract class ValueBase2
+internal abstract class CipherParameters
 {
 }
