@@ -15,7 +15,7 @@ public class FileDownloaderManager : MonoBehaviour
     /// Ends with a separator. Until Init runs the prefix is empty, so the path is relative to the
     /// working directory.
     /// </summary>
-    public static string TempFolderPath => fullPathTempFolderLocation + "3DXLauncherTempDownloaded" + Path.DirectorySeparatorChar;
+    public static string TempFolderPath => fullPathTempFolderLocation + tempFolderName + Path.DirectorySeparatorChar;
 
     public static FileDownloaderManager Instance
     {

@@ -13,9 +13,9 @@ public class FileHasher
     public delegate void DlgOnHashCalculated(FileHasher hasher);
 
     /// <summary>
-    /// Raised on the main thread once the hash is known; not raised after btf.
+    /// Raised on the main thread once the hash is known; not raised after Stop.
     /// </summary>
-    public DlgOnHashCalculated awi;
+    public DlgOnHashCalculated OnHashCalculated;
 
     private readonly string path;
     private string hash;
@@ -31,12 +31,12 @@ public class FileHasher
     /// <summary>
     /// Makes sure the manager that raises the results exists.
     /// </summary>
-    public static void bte()
+    public static void Init()
     {
         _ = ChecksumHelperManager.Instance;
     }
 
-    public void btc()
+    public void Start()
     {
         done = false;
         stopped = false;
@@ -45,12 +45,12 @@ public class FileHasher
         ChecksumHelperManager.Instance.StartCoroutine(Coroutine_WaitForHash());
     }
 
-    public void btf()
+    public void Stop()
     {
         stopped = true;
     }
 
-    public string btb()
+    public string GetPath()
     {
         return path;
     }
@@ -58,7 +58,7 @@ public class FileHasher
     /// <summary>
     /// Lowercase hex, as sha256sum prints it; null until done.
     /// </summary>
-    public string awk()
+    public string GetHash()
     {
         return hash;
     }
@@ -102,7 +102,7 @@ public class FileHasher
         }
         if (!stopped)
         {
-            awi?.Invoke(this);
+            OnHashCalculated?.Invoke(this);
         }
     }
 }

@@ -11,7 +11,7 @@ internal static class FileOperations
     /// <summary>
     /// True when the folder exists and a file can be created in it.
     /// </summary>
-    public static bool xc(string path)
+    public static bool IsFolderWritable(string path)
     {
         if (!Directory.Exists(path))
         {
@@ -33,7 +33,7 @@ internal static class FileOperations
     /// <summary>
     /// Size in bytes as text with the largest unit that keeps the number at 1 or more, e.g. 1536 gives "1.5 KB".
     /// </summary>
-    public static string xc(float bytes)
+    public static string FormatSize(float bytes)
     {
         int unit = 0;
         while (Math.Abs(bytes) >= 1024f && unit < sizeUnits.Length - 1)
@@ -47,7 +47,7 @@ internal static class FileOperations
     /// <summary>
     /// Copies a folder with its subfolders; existing files are replaced only when overwrite is true.
     /// </summary>
-    public static void xc(string sourcePath, string destinationPath, bool overwrite)
+    public static void CopyDirectory(string sourcePath, string destinationPath, bool overwrite)
     {
         Directory.CreateDirectory(destinationPath);
         foreach (string file in Directory.GetFiles(sourcePath))
@@ -56,14 +56,14 @@ internal static class FileOperations
         }
         foreach (string folder in Directory.GetDirectories(sourcePath))
         {
-            xc(folder, Path.Combine(destinationPath, Path.GetFileName(folder)), overwrite);
+            CopyDirectory(folder, Path.Combine(destinationPath, Path.GetFileName(folder)), overwrite);
         }
     }
 
     /// <summary>
     /// Deletes a folder that Directory.Delete could not: read-only flags are cleared first. Throws on failure.
     /// </summary>
-    public static void xd(string path)
+    public static void ForceDeleteDirectory(string path)
     {
         foreach (string file in Directory.GetFiles(path, "*", SearchOption.AllDirectories))
         {
@@ -75,7 +75,7 @@ internal static class FileOperations
     /// <summary>
     /// Seconds as h:mm:ss; a negative value (unknown) gives "--:--".
     /// </summary>
-    public static string xd(float seconds)
+    public static string FormatTime(float seconds)
     {
         if (seconds < 0f || float.IsNaN(seconds) || float.IsInfinity(seconds))
         {
@@ -88,7 +88,7 @@ internal static class FileOperations
     /// <summary>
     /// Deletes a folder with everything in it; throws when it cannot, so callers can retry.
     /// </summary>
-    public static void xe(string path)
+    public static void DeleteDirectoryIfExists(string path)
     {
         if (Directory.Exists(path))
         {
@@ -105,7 +105,7 @@ internal static class FileOperations
         {
             if (Directory.Exists(path))
             {
-                xd(path);
+                ForceDeleteDirectory(path);
             }
             return true;
         }

@@ -80,7 +80,7 @@ internal sealed class HttpDownloader
 		}
 		if (this.speedSamples.Count > 0)
 		{
-			return sum / (float)this.speedSamples.Count;
+			return sum / this.speedSamples.Count;
 		}
 		return 0f;
 	}
@@ -107,7 +107,7 @@ internal sealed class HttpDownloader
 	{
 		if (this.speedKnown)
 		{
-			return FileOperations.xc(this.GetAverageSpeed()) + "Kps";
+			return FileOperations.FormatSize(this.GetAverageSpeed()) + "Kps";
 		}
 		return "KpsCalc";
 	}
@@ -121,7 +121,7 @@ internal sealed class HttpDownloader
 		{
 			return -1f;
 		}
-		return (float)(this.GetTotalBytes() - this.downloadedBytes) / this.GetAverageSpeed();
+		return (this.GetTotalBytes() - this.downloadedBytes) / this.GetAverageSpeed();
 	}
 
 	public string GetRemainingTimeText()
@@ -131,7 +131,7 @@ internal sealed class HttpDownloader
 		{
 			return "KpsCalc";
 		}
-		return FileOperations.xd(this.EstimateRemainingTime());
+		return FileOperations.FormatTime(this.EstimateRemainingTime());
 	}
 
 	public string GetFileName()
@@ -173,7 +173,7 @@ internal sealed class HttpDownloader
 		try
 		{
 			this.fileStream.Write(data, 0, dataLength);
-			this.downloadedBytes += (long)dataLength;
+			this.downloadedBytes += dataLength;
 		}
 		catch
 		{
@@ -421,7 +421,7 @@ internal sealed class HttpDownloader
 		while (this.isRequesting)
 		{
 			yield return new WaitForSeconds(0.1f);
-			this.AddSpeedSample((float)(this.downloadedBytes - this.lastDownloadedBytes) / 0.1f);
+			this.AddSpeedSample((this.downloadedBytes - this.lastDownloadedBytes) / 0.1f);
 			this.lastDownloadedBytes = this.downloadedBytes;
 			if (!this.speedKnown)
 			{
@@ -433,7 +433,7 @@ internal sealed class HttpDownloader
 				string contentRange = this.request.GetResponseHeader("Content-Range");
 				this.totalBytes = Convert.ToInt64(contentRange.Substring(contentRange.LastIndexOf('/') + 1));
 				this.hasTotalSize = true;
-				Debug.Log(string.Format("[Get content range:tmp] ContentRange:{0} -> {1} ({2})", FileOperations.xc((float)this.totalBytes), this.totalBytes, this.GetFileName()));
+				Debug.Log(string.Format("[Get content range:tmp] ContentRange:{0} -> {1} ({2})", FileOperations.FormatSize(this.totalBytes), this.totalBytes, this.GetFileName()));
 			}
 		}
 		yield break;
@@ -711,9 +711,9 @@ internal sealed class HttpDownloader
 		/// <summary>
 		/// The preallocated 2000-byte buffer limits each ReceiveData call to at most 2000 bytes.
 		/// </summary>
-		public ResumableDownloadHandler(HttpDownloader downloader, UnityWebRequest webRequest, long contentRange) : base(new byte[2000])
+		public ResumableDownloadHandler(HttpDownloader downloader, UnityWebRequest webRequest, long rangeStart) : base(new byte[2000])
 		{
-			this.Initialize(downloader, webRequest, contentRange);
+			this.Initialize(downloader, webRequest, rangeStart);
 		}
 
 		/// <summary>
@@ -729,7 +729,7 @@ internal sealed class HttpDownloader
 			// When resuming from a nonzero offset, a response without Content-Range resends the
 			// file from the start; the bytes on disk are dropped and the download restarts from 0.
 			// Returning false makes UnityWebRequest stop the transfer.
-			if (this.contentRange != 0L && !this.webRequest.GetResponseHeaders().ContainsKey("Content-Range"))
+			if (this.rangeStart != 0L && !this.webRequest.GetResponseHeaders().ContainsKey("Content-Range"))
 			{
 				this.downloader.Reset();
 				this.downloader.Restart();
@@ -746,12 +746,12 @@ internal sealed class HttpDownloader
 			return true;
 		}
 
-		private void Initialize(HttpDownloader downloader, UnityWebRequest webRequest, long contentRange)
+		private void Initialize(HttpDownloader downloader, UnityWebRequest webRequest, long rangeStart)
 		{
 			this.startTime = Time.realtimeSinceStartup;
 			this.downloader = downloader;
 			this.webRequest = webRequest;
-			this.contentRange = contentRange;
+			this.rangeStart = rangeStart;
 		}
 
 		public ResumableDownloadHandler()
@@ -768,6 +768,6 @@ internal sealed class HttpDownloader
 
 		private UnityWebRequest webRequest;
 
-		private long contentRange;
+		private long rangeStart;
 	}
 }

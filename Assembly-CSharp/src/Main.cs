@@ -85,12 +85,12 @@ public class Main : MonoBehaviour
     static string fullPathPatchFolderOld;
     static string fullPathGameFull;
     static string fullPathRepairKitFolder;
-    static string fullPathGameAuxFile;
-    static string fullPathLauncherAuxFile;
+    static string fullPathGameHashListFile;
+    static string fullPathLauncherHashListFile;
     static string fullPathPatcherTool;
     public static string fullPathSettingsGame = "";
 
-    static bool forceRepair = false;
+    static bool repairAttempted = false;
 
     public RectTransform rootRect;
     public Text txtStatus;
@@ -111,7 +111,7 @@ public class Main : MonoBehaviour
     public EMode mode = EMode.Normal;
     public EStatus status = EStatus.Default;
 
-    HttpDownloader webVersionDownloader;
+    HttpDownloader currentDownloader;
     Coroutine coProcessController;
     Coroutine coUpdatedLauncher;
     bool launchAfterUpdate = true;
@@ -174,7 +174,7 @@ public class Main : MonoBehaviour
 
     private void InitializeManagers()
     {
-        FileHasher.bte();
+        FileHasher.Init();
         FileDownloaderManager.Init();
         PatcherHelperManager.Init(fullPathPatcherTool);
         _ = SevenZExtractorManager.Instance;
@@ -207,7 +207,7 @@ public class Main : MonoBehaviour
         txtVersionLauncher.text = string.Empty;
         txtVersionGame.text = string.Empty;
 
-        if (!FileOperations.xc(fullPathLauncher))
+        if (!FileOperations.IsFolderWritable(fullPathLauncher))
         {
             StatusMessage("Невозможно определить путь к лаунчеру. Запуск заблокирован.", EStatus.Error);
             return;
@@ -284,8 +284,8 @@ public class Main : MonoBehaviour
         // Полный путь к исполняемому файлу с локальной игрой
         fullPathGameFull = fullPathGameFolderFull + StringDecoder.amx(1200106204);
         fullPathSettingsGame = fullPathGameFolderFull + StringDecoder.amx(1200106510);
-        fullPathGameAuxFile = fullPathGameFolderFull + StringDecoder.amx(1200106158);
-        fullPathLauncherAuxFile = fullPathLauncher + Path.DirectorySeparatorChar + StringDecoder.amx(1200106158);
+        fullPathGameHashListFile = fullPathGameFolderFull + StringDecoder.amx(1200106158);
+        fullPathLauncherHashListFile = fullPathLauncher + Path.DirectorySeparatorChar + StringDecoder.amx(1200106158);
         fullPathPatcherTool = fullPathLauncher + Path.DirectorySeparatorChar + StringDecoder.amx(1200106117);
     }
 
@@ -298,12 +298,12 @@ public class Main : MonoBehaviour
     private void PrepareWebVersionInformationDownloader()
     {
         appState = OperationStep.downloadingWebVersion;
-        webVersionDownloader = new HttpDownloader(SettingsLauncher.current.urlVersionLatest, HttpDownloader.StorageMode.NoFileStreaming);
+        currentDownloader = new HttpDownloader(SettingsLauncher.current.urlVersionLatest, HttpDownloader.StorageMode.NoFileStreaming);
 
-        webVersionDownloader.OnStatusChanged += DownloadFiles_CoroutineUpdatedInData;
-        webVersionDownloader.OnCompleted += OnWebVersionDownloaded;
+        currentDownloader.OnStatusChanged += DownloadFiles_CoroutineUpdatedInData;
+        currentDownloader.OnCompleted += OnWebVersionDownloaded;
 
-        webVersionDownloader.Start(true);
+        currentDownloader.Start(true);
         /// Включаем панель в режим отображения в панели задач загрузки
         Window.Taskbar.ResetProgress();
         Window.Taskbar.SetProgressColor(Window.TaskbarColor.Loading);
@@ -312,12 +312,12 @@ public class Main : MonoBehaviour
     private void PreparePatchConfigDownloader()
     {
         appState = OperationStep.downloadingPatchConfig;
-        webVersionDownloader = new HttpDownloader(WebVersionConfig.current.urlPatchConfig + SettingsGame.current.version, HttpDownloader.StorageMode.NoFileStreaming);
+        currentDownloader = new HttpDownloader(WebVersionConfig.current.urlPatchConfig + SettingsGame.current.version, HttpDownloader.StorageMode.NoFileStreaming);
 
-        webVersionDownloader.OnStatusChanged += DownloadFiles_CoroutineUpdatedInData;
-        webVersionDownloader.OnCompleted += OnPatchConfigDownloaded;
+        currentDownloader.OnStatusChanged += DownloadFiles_CoroutineUpdatedInData;
+        currentDownloader.OnCompleted += OnPatchConfigDownloaded;
 
-        webVersionDownloader.Start(true);
+        currentDownloader.Start(true);
         Window.Taskbar.ResetProgress();
         Window.Taskbar.SetProgressColor(Window.TaskbarColor.Loading);
     }
@@ -325,12 +325,12 @@ public class Main : MonoBehaviour
     private void PrepareRepairKitConfigDownloader()
     {
         appState = OperationStep.downloadingRepairKitConfig;
-        webVersionDownloader = new HttpDownloader(WebVersionConfig.current.urlPatchConfig + SettingsGame.current.version + StringDecoder.amx(1200106090), HttpDownloader.StorageMode.NoFileStreaming);
+        currentDownloader = new HttpDownloader(WebVersionConfig.current.urlPatchConfig + SettingsGame.current.version + StringDecoder.amx(1200106090), HttpDownloader.StorageMode.NoFileStreaming);
 
-        webVersionDownloader.OnStatusChanged += DownloadFiles_CoroutineUpdatedInData;
-        webVersionDownloader.OnCompleted += OnRepairKitConfigDownloaded;
+        currentDownloader.OnStatusChanged += DownloadFiles_CoroutineUpdatedInData;
+        currentDownloader.OnCompleted += OnRepairKitConfigDownloaded;
 
-        webVersionDownloader.Start(true);
+        currentDownloader.Start(true);
         Window.Taskbar.ResetProgress();
         Window.Taskbar.SetProgressColor(Window.TaskbarColor.Loading);
     }
@@ -434,12 +434,12 @@ public class Main : MonoBehaviour
     private void PrepareLauncherDownloadNewVersion()
     {
         appState = OperationStep.downloadingLauncherUpdate;
-        webVersionDownloader = new HttpDownloader(WebVersionConfig.current.urlLauncherFull, HttpDownloader.StorageMode.Default);
+        currentDownloader = new HttpDownloader(WebVersionConfig.current.urlLauncherFull, HttpDownloader.StorageMode.Default);
 
-        webVersionDownloader.OnStatusChanged += DownloadFiles_CoroutineUpdatedInData;
-        webVersionDownloader.OnCompleted += OnLauncherUpdateDownloaded;
+        currentDownloader.OnStatusChanged += DownloadFiles_CoroutineUpdatedInData;
+        currentDownloader.OnCompleted += OnLauncherUpdateDownloaded;
         pbPrimary.val = 0f;
-        webVersionDownloader.Start(true);
+        currentDownloader.Start(true);
 
         progressControls.ShowPause();
         Window.Taskbar.ResetProgress();
@@ -472,11 +472,11 @@ public class Main : MonoBehaviour
         appState = OperationStep.downloadingFullGame;
         pbPrimary.Mode = ProgressBar.EMode.Default;
         pbPrimary.val = 0f;
-        webVersionDownloader = new HttpDownloader(WebVersionConfig.current.urlGameFull, HttpDownloader.StorageMode.Default);
+        currentDownloader = new HttpDownloader(WebVersionConfig.current.urlGameFull, HttpDownloader.StorageMode.Default);
 
-        webVersionDownloader.OnStatusChanged += DownloadFiles_CoroutineUpdatedInData;
-        webVersionDownloader.OnCompleted += OnFullGameDownloaded;
-        webVersionDownloader.Start(true);
+        currentDownloader.OnStatusChanged += DownloadFiles_CoroutineUpdatedInData;
+        currentDownloader.OnCompleted += OnFullGameDownloaded;
+        currentDownloader.Start(true);
 
         progressControls.ShowPause();
     }
@@ -495,13 +495,13 @@ public class Main : MonoBehaviour
         appState = OperationStep.downloadingPatch;
 
         Debug.Log(string.Format("Имя файла патча которое будет загружаться: {0}, и его размер: {1}", SettingsPatch.current.url, SettingsPatch.current.filesize));
-        webVersionDownloader = new HttpDownloader(SettingsPatch.current.url, HttpDownloader.StorageMode.Default);
+        currentDownloader = new HttpDownloader(SettingsPatch.current.url, HttpDownloader.StorageMode.Default);
         /// событие об обновлении данных для отображения на экране
-        webVersionDownloader.OnStatusChanged += DownloadFiles_CoroutineUpdatedInData;
+        currentDownloader.OnStatusChanged += DownloadFiles_CoroutineUpdatedInData;
         /// событие об завершении процесса загрузки
-        webVersionDownloader.OnCompleted += OnPatchDownloaded;
+        currentDownloader.OnCompleted += OnPatchDownloaded;
 
-        webVersionDownloader.Start(true);
+        currentDownloader.Start(true);
 
         progressControls.ShowPause();
     }
@@ -513,11 +513,11 @@ public class Main : MonoBehaviour
     {
         appState = OperationStep.downloadingRepairKit;
 
-        webVersionDownloader = new HttpDownloader(SettingsPatch.current.url, HttpDownloader.StorageMode.Default);
+        currentDownloader = new HttpDownloader(SettingsPatch.current.url, HttpDownloader.StorageMode.Default);
 
-        webVersionDownloader.OnStatusChanged += DownloadFiles_CoroutineUpdatedInData;
-        webVersionDownloader.OnCompleted += OnRepairKitDownloaded;
-        webVersionDownloader.Start(true);
+        currentDownloader.OnStatusChanged += DownloadFiles_CoroutineUpdatedInData;
+        currentDownloader.OnCompleted += OnRepairKitDownloaded;
+        currentDownloader.Start(true);
 
         progressControls.ShowPause();
     }
@@ -586,7 +586,7 @@ public class Main : MonoBehaviour
     {
         try
         {
-            gameHashTestPassed = TestFilesIntegrity(fullPathGameFolderFull, fullPathGameAuxFile, gameFilesHashes, () => gameFilesTested++);
+            gameHashTestPassed = TestFilesIntegrity(fullPathGameFolderFull, fullPathGameHashListFile, gameFilesHashes, () => gameFilesTested++);
         }
         finally
         {
@@ -733,7 +733,7 @@ public class Main : MonoBehaviour
             WaitForGameExitAndRetry(GameWaitReason.RepairKit);
             return;
         }
-        if (!forceRepair)
+        if (!repairAttempted)
         {
             StartRepairKitConfigDownload();
             return;
@@ -758,7 +758,7 @@ public class Main : MonoBehaviour
 
     private void StartRepairKitConfigDownload()
     {
-        forceRepair = true;
+        repairAttempted = true;
         PrepareRepairKitConfigDownloader();
     }
 
@@ -830,7 +830,7 @@ public class Main : MonoBehaviour
         }
     }
 
-    IEnumerator GameWindowWaiter()
+    IEnumerator UpdatedLauncherWindowWaiter()
     {
         while (IsUpdatedLauncherRunning())
         {
@@ -1096,9 +1096,9 @@ public class Main : MonoBehaviour
         txtProgressText1.text = "Отмена скачивания и выход.";
         txtProgressText2.text = string.Empty;
         StatusMessage("Завершение процесса...", EStatus.Default);
-        webVersionDownloader.Reset();
+        currentDownloader.Reset();
 
-        while ((int)webVersionDownloader.GetState() != 0)
+        while (currentDownloader.GetState() != HttpDownloader.DownloadState.Default)
             yield return new WaitForSeconds(0.5f);
 
         mode = EMode.Exiting;
@@ -1112,9 +1112,9 @@ public class Main : MonoBehaviour
         txtProgressText2.text = string.Empty;
         StatusMessage("Завершение процесса...", EStatus.Default);
         if (fileHasher != null)
-            fileHasher.btf();
+            fileHasher.Stop();
 
-        if (File.Exists(fileHasher.btb()))
+        if (File.Exists(fileHasher.GetPath()))
         {
             var _success = false;
             var _counter = 0;
@@ -1123,7 +1123,7 @@ public class Main : MonoBehaviour
             {
                 try
                 {
-                    File.Delete(fileHasher.btb());
+                    File.Delete(fileHasher.GetPath());
                     _success = true;
                 }
                 catch
@@ -1169,30 +1169,30 @@ public class Main : MonoBehaviour
         }
     }
 
-    private void DownloadFiles_CoroutineUpdatedInData(HttpDownloader obj, HttpDownloader.DownloadEvent d)
+    private void DownloadFiles_CoroutineUpdatedInData(HttpDownloader downloader, HttpDownloader.DownloadEvent downloadEvent)
     {
         var barValue = 0f;
         float barValueChanged;
         float _progress = 0f;
         barValueChanged = 0f;
-        if (obj.HasTotalSize())
+        if (downloader.HasTotalSize())
         {
-            barValue = (float)obj.GetProgressBytes() / obj.GetTotalBytes();
+            barValue = (float)downloader.GetProgressBytes() / downloader.GetTotalBytes();
             _progress = barValue * 100;
-            barValueChanged = (float)obj.GetProgressBytes() / obj.GetTotalBytes();
+            barValueChanged = (float)downloader.GetProgressBytes() / downloader.GetTotalBytes();
         }
-        switch (d)
+        switch (downloadEvent)
         {
             case HttpDownloader.DownloadEvent.Started:
                 pbPrimary.Mode = ProgressBar.EMode.ProgressUnknown;
-                if (obj.GetRetryCount() == -1)
+                if (downloader.GetRetryCount() == -1)
                 {
                     txtProgressText1.text = "Новое подключение ...";
                     Window.Taskbar.SetProgressColor(Window.TaskbarColor.Green);
                 }
                 else
                 {
-                    txtProgressText1.text = string.Format("Попытка переподключения {0} / {1}", obj.GetRetryCount(), 5);
+                    txtProgressText1.text = string.Format("Попытка переподключения {0} / {1}", downloader.GetRetryCount(), 5);
                     Window.Taskbar.SetProgressColor(Window.TaskbarColor.Yellow);
                 }
                 switch (appState)
@@ -1213,15 +1213,15 @@ public class Main : MonoBehaviour
                 break;
 
             case HttpDownloader.DownloadEvent.RestartAfterError:
-                txtProgressText1.text = string.Format("Ошибка подключения, повторная попытка подключиться через {0}(с) {1}/{2}", 5f, obj.GetRetryCount(), 5);
+                txtProgressText1.text = string.Format("Ошибка подключения, повторная попытка подключиться через {0}(с) {1}/{2}", 5f, downloader.GetRetryCount(), 5);
                 break;
 
             case HttpDownloader.DownloadEvent.DownloadProgress:
-                txtProgressText1.text = @"Прогресс закачки: " + obj.GetSpeedText();
+                txtProgressText1.text = @"Прогресс закачки: " + downloader.GetSpeedText();
 
                 txtProgressText2.text = StringDecoder.amx(1200109951) + _progress.ToString(StringDecoder.amx(1200109905)) + StringDecoder.amx(1200109912)
-                    + FileOperations.xc((float)obj.GetProgressBytes()) + StringDecoder.amx(1200109858)
-                    + FileOperations.xc((float)obj.GetTotalBytes()) + StringDecoder.amx(1200098300);
+                    + FileOperations.FormatSize(downloader.GetProgressBytes()) + StringDecoder.amx(1200109858)
+                    + FileOperations.FormatSize(downloader.GetTotalBytes()) + StringDecoder.amx(1200098300);
                 TaskbarProgress(barValue);
                 if (pbSecondary)
                     pbSecondary.val = barValue;
@@ -1231,7 +1231,7 @@ public class Main : MonoBehaviour
             case HttpDownloader.DownloadEvent.Error:
                 Window.Taskbar.SetProgressColor(Window.TaskbarColor.Red);
                 progressControls.ShowPlay();
-                switch (obj.GetError())
+                switch (downloader.GetError())
                 {
                     case HttpDownloader.DownloadErrorKind.ConnectionError:
                         txtProgressText1.text = @"Не могу создать соединение.";
@@ -1266,14 +1266,14 @@ public class Main : MonoBehaviour
                 break;
 
             default:
-                txtProgressText1.text = string.Format("неизвестный случай, обратите внимание программиста на данное печатное сообщение {0}", d);
+                txtProgressText1.text = string.Format("неизвестный случай, обратите внимание программиста на данное печатное сообщение {0}", downloadEvent);
                 break;
         }
     }
 
     #region 7Z extraction
 
-    private void SevenZExtractor_OnStatusUpdated(SevenZExtractor obj, SevenZExtractor.EEventType statusBarEvent)
+    private void SevenZExtractor_OnStatusUpdated(SevenZExtractor extractor, SevenZExtractor.EEventType statusBarEvent)
     {
         switch (statusBarEvent)
         {
@@ -1287,16 +1287,16 @@ public class Main : MonoBehaviour
                 Window.Taskbar.SetProgress(0);
                 break;
             case SevenZExtractor.EEventType.ExtractionProgressBytes:
-                pbPrimary.val = (float)obj.BytesProcessed / (float)obj.BytesProcessedTotal;
+                pbPrimary.val = (float)extractor.BytesProcessed / extractor.BytesProcessedTotal;
                 txtProgressText2.text = StringDecoder.amx(1200109463)
-                    + FileOperations.xc((float)obj.BytesWrittenTotal * pbPrimary.val) + StringDecoder.amx(1200109858)
-                    + FileOperations.xc((float)obj.BytesWrittenTotal);
+                    + FileOperations.FormatSize(extractor.BytesWrittenTotal * pbPrimary.val) + StringDecoder.amx(1200109858)
+                    + FileOperations.FormatSize(extractor.BytesWrittenTotal);
                 TaskbarProgress(pbPrimary.val);
                 break;
             case SevenZExtractor.EEventType.Error:
                 Window.Taskbar.SetProgressColor(Window.TaskbarColor.Red);
                 StatusMessage(string.Format("Ошибка во время распаковки {0} ....Код ошибки [{1}]",
-                    GetCompressedUpdateTypeString(), obj.ErrorType), EStatus.Error);
+                    GetCompressedUpdateTypeString(), extractor.ErrorType), EStatus.Error);
                 break;
 
             case SevenZExtractor.EEventType.Success:
@@ -1329,7 +1329,7 @@ public class Main : MonoBehaviour
         }
     }
 
-    private void SevenZExtractor_OnExtractionError(SevenZExtractor obj, SevenZExtractor.EErrorType eventType)
+    private void SevenZExtractor_OnExtractionError(SevenZExtractor extractor, SevenZExtractor.EErrorType errorType)
     {
         progressControls.ShowPlay();
     }
@@ -1344,7 +1344,7 @@ public class Main : MonoBehaviour
         try
         {
             DeleteLauncherContentFolder();
-            FileOperations.xc(fullPathLauncherFolderUpdate, fullPathLauncherFolderOld, true);
+            FileOperations.CopyDirectory(fullPathLauncherFolderUpdate, fullPathLauncherFolderOld, true);
         }
         catch
         {
@@ -1363,7 +1363,7 @@ public class Main : MonoBehaviour
             }
             catch
             {
-                FileOperations.xd(fullPathLauncherFolderOld);
+                FileOperations.ForceDeleteDirectory(fullPathLauncherFolderOld);
             }
         }
     }
@@ -1381,7 +1381,7 @@ public class Main : MonoBehaviour
             }
             catch
             {
-                FileOperations.xd(fullPathLauncherUpdateArchiveFolderPatched);
+                FileOperations.ForceDeleteDirectory(fullPathLauncherUpdateArchiveFolderPatched);
             }
         }
 
@@ -1393,7 +1393,7 @@ public class Main : MonoBehaviour
             }
             catch
             {
-                FileOperations.xd(fullPathLauncherUpdateArchiveFolderOld);
+                FileOperations.ForceDeleteDirectory(fullPathLauncherUpdateArchiveFolderOld);
             }
         }
 
@@ -1429,15 +1429,15 @@ public class Main : MonoBehaviour
             }
             catch
             {
-                FileOperations.xd(fullPathLauncherFolderUpdate);
+                FileOperations.ForceDeleteDirectory(fullPathLauncherFolderUpdate);
             }
         }
     }
 
-    private void OnWebVersionDownloaded(HttpDownloader obj)
+    private void OnWebVersionDownloaded(HttpDownloader downloader)
     {
         txtProgressText1.text = StringDecoder.amx(1200109312);
-        if (WebVersionConfig.Init(obj.GetText()))
+        if (WebVersionConfig.Init(downloader.GetText()))
         {
             StartLauncherIntegrityCheck();
             return;
@@ -1524,7 +1524,7 @@ public class Main : MonoBehaviour
     {
         try
         {
-            launcherHashTestPassed = TestFilesIntegrity(fullPathLauncher, fullPathLauncherAuxFile, launcherFilesHashes, () => launcherFilesTested++);
+            launcherHashTestPassed = TestFilesIntegrity(fullPathLauncher, fullPathLauncherHashListFile, launcherFilesHashes, () => launcherFilesTested++);
         }
         finally
         {
@@ -1557,27 +1557,27 @@ public class Main : MonoBehaviour
         Application.Quit();
     }
 
-    private void OnLauncherUpdateDownloaded(HttpDownloader obj)
+    private void OnLauncherUpdateDownloaded(HttpDownloader downloader)
     {
         progressControls.Hide();
         txtProgressText1.text = "Проверка соединения с интернет.";
-        Debug.Log(StringDecoder.amx(1200108889) + obj.GetTempFilePath() + StringDecoder.amx(1200102879));
+        Debug.Log(StringDecoder.amx(1200108889) + downloader.GetTempFilePath() + StringDecoder.amx(1200102879));
         string _filenameNew = fullPathLauncherFolder + StringDecoder.amx(1200108805);
         if (File.Exists(_filenameNew))
         {
             File.Delete(_filenameNew);
         }
-        File.Move(obj.GetTempFilePath(), _filenameNew);
+        File.Move(downloader.GetTempFilePath(), _filenameNew);
         StatusMessage("Идет процесс обработки файла. Пожалуйста подождите.", EStatus.Default);
         appState = OperationStep.calculatingChecksumLauncherUpdate;
         Window.Taskbar.SetProgressColor(Window.TaskbarColor.Loading);
         CalculateCheckSumSha256(_filenameNew);
     }
 
-    private void OnPatchConfigDownloaded(HttpDownloader obj)
+    private void OnPatchConfigDownloaded(HttpDownloader downloader)
     {
         txtProgressText1.text = StringDecoder.amx(1200108280);
-        if (SettingsPatch.Init(obj.GetText()))
+        if (SettingsPatch.Init(downloader.GetText()))
         {
             Debug.Log(StringDecoder.amx(1200108280));
             PrepareGameDownloadUpdateingPatch();
@@ -1586,10 +1586,10 @@ public class Main : MonoBehaviour
         Debug.Log(StringDecoder.amx(1200108249));
     }
 
-    private void OnRepairKitConfigDownloaded(HttpDownloader obj)
+    private void OnRepairKitConfigDownloaded(HttpDownloader downloader)
     {
         txtProgressText1.text = StringDecoder.amx(1200108216);
-        if (SettingsPatch.Init(obj.GetText()))
+        if (SettingsPatch.Init(downloader.GetText()))
         {
             Debug.Log(StringDecoder.amx(1200108216));
             PrepareGameDownloadRepairKit();
@@ -1601,8 +1601,8 @@ public class Main : MonoBehaviour
     private void CalculateCheckSumSha256(string _filenameNew)
     {
         fileHasher = new FileHasher(_filenameNew);
-        fileHasher.awi += OnHashCalculated;
-        fileHasher.btc();
+        fileHasher.OnHashCalculated += OnHashCalculated;
+        fileHasher.Start();
     }
 
     private void OnHashCalculated(FileHasher hasher)
@@ -1610,8 +1610,8 @@ public class Main : MonoBehaviour
         switch (appState)
         {
             case OperationStep.calculatingChecksumLauncherUpdate:
-                Debug.Log(StringDecoder.amx(1200108154) + hasher.awk() + StringDecoder.amx(1200108123) + WebVersionConfig.current.checksumLauncherFull);
-                if (WebVersionConfig.current.checksumLauncherFull != hasher.awk())
+                Debug.Log(StringDecoder.amx(1200108154) + hasher.GetHash() + StringDecoder.amx(1200108123) + WebVersionConfig.current.checksumLauncherFull);
+                if (WebVersionConfig.current.checksumLauncherFull != hasher.GetHash())
                 {
                     Window.Taskbar.UpdateProgressValue(1f);
                     Window.Taskbar.SetProgressColor(Window.TaskbarColor.Red);
@@ -1620,33 +1620,33 @@ public class Main : MonoBehaviour
                     StatusMessage(@"Ошибка: проверьте свое интернет соединение и перезапустите программу.", EStatus.Error);
                     return;
                 }
-                ExtractLauncherUpdate(hasher.btb(), fullPathLauncherFolderUpdate);
+                ExtractLauncherUpdate(hasher.GetPath(), fullPathLauncherFolderUpdate);
                 return;
 
             case OperationStep.calculatingChecksumFullGame:
-                Debug.Log(string.Format(StringDecoder.amx(1200108529), hasher.awk(), WebVersionConfig.current.filesizeGameFull));
-                if (StringDecoder.amx(1200108497) != hasher.awk())
+                Debug.Log(string.Format(StringDecoder.amx(1200108529), hasher.GetHash(), WebVersionConfig.current.filesizeGameFull));
+                if (StringDecoder.amx(1200108497) != hasher.GetHash())
                 {
                     Window.Taskbar.SetProgressColor(Window.TaskbarColor.Red);
                     StatusMessage("Загруженный файл не соответствует своему описанию. Пожалуйста попробуйте заново закачать файл.", EStatus.Error);
                     Debug.Log(StringDecoder.amx(1200108417));
-                    if (File.Exists(hasher.btb()))
-                        File.Delete(hasher.btb());
+                    if (File.Exists(hasher.GetPath()))
+                        File.Delete(hasher.GetPath());
                     appState = OperationStep.fatalError;
                     return;
                 }
                 StatusMessage(StringDecoder.amx(1200108340), EStatus.Default);
-                ExtractGameArchive(hasher.btb(), fullPathGameFolderFull);
+                ExtractGameArchive(hasher.GetPath(), fullPathGameFolderFull);
                 return;
 
             case OperationStep.calculatingChecksumPatch:
                 StatusMessage(StringDecoder.amx(1200108299), EStatus.Default);
-                ApplyPatch(hasher.btb());
+                ApplyPatch(hasher.GetPath());
                 return;
 
             case OperationStep.calculatingChecksumRepairKit:
                 StatusMessage(StringDecoder.amx(1200107748), EStatus.Default);
-                ExtractRepairKit(hasher.btb());
+                ExtractRepairKit(hasher.GetPath());
                 return;
         }
     }
@@ -1662,13 +1662,13 @@ public class Main : MonoBehaviour
     {
         appState = OperationStep.extractingLauncherUpdate;
         progressControls.Hide();
-        yield return GameWindowWaiter();
+        yield return UpdatedLauncherWindowWaiter();
 
         StatusMessage(StringDecoder.amx(1200107143), EStatus.Default);
         try
         {
             if (Directory.Exists(extractTo))
-                FileOperations.xd(extractTo);
+                FileOperations.ForceDeleteDirectory(extractTo);
         }
         catch
         {
@@ -1684,16 +1684,16 @@ public class Main : MonoBehaviour
         sevenZExtractor.Start();
     }
 
-    private void SevenZExtractor_OnExtractionSuccessLauncher(SevenZExtractor obj)
+    private void SevenZExtractor_OnExtractionSuccessLauncher(SevenZExtractor extractor)
     {
-        if (File.Exists(obj.FilenameArchive))
+        if (File.Exists(extractor.FilenameArchive))
         {
-            File.Delete(obj.FilenameArchive);
+            File.Delete(extractor.FilenameArchive);
         }
         StatusMessage(StringDecoder.amx(1200107718), EStatus.Default);
         txtProgressText1.text = StringDecoder.amx(1200107718);
         pbPrimary.val = 1f;
-        Debug.Log(StringDecoder.amx(1200107690) + obj.PathExtractTo + StringDecoder.amx(1200102879));
+        Debug.Log(StringDecoder.amx(1200107690) + extractor.PathExtractTo + StringDecoder.amx(1200102879));
         if (!Application.isEditor)
         {
             StartUpdatedLauncher();
@@ -1722,7 +1722,7 @@ public class Main : MonoBehaviour
             }
         }
         if (_result)
-            _result = FileOperations.xc(fullPathArchivesFolder);
+            _result = FileOperations.IsFolderWritable(fullPathArchivesFolder);
 
         return _result;
     }
@@ -1815,7 +1815,7 @@ public class Main : MonoBehaviour
         try
         {
             if (Directory.Exists(extractTo))
-                FileOperations.xd(extractTo);
+                FileOperations.ForceDeleteDirectory(extractTo);
         }
         catch
         {
@@ -1832,7 +1832,7 @@ public class Main : MonoBehaviour
         sevenZExtractor.Start();
     }
 
-    private void SevenZExtractor_OnExtractionSuccessGame(SevenZExtractor obj)
+    private void SevenZExtractor_OnExtractionSuccessGame(SevenZExtractor extractor)
     {
         appState = OperationStep.Default;
         StatusMessage(StringDecoder.amx(1200107876), EStatus.Default);
@@ -1841,11 +1841,11 @@ public class Main : MonoBehaviour
         StatusGameVersionCheckPersonalRelease();
     }
 
-    private void OnFullGameDownloaded(HttpDownloader obj)
+    private void OnFullGameDownloaded(HttpDownloader downloader)
     {
         if (coGameVerification != null)
             StopCoroutine(coGameVerification);
-        StartCoroutine(GameVerificationSequence(obj));
+        StartCoroutine(GameVerificationSequence(downloader));
     }
 
     IEnumerator GameVerificationSequence(HttpDownloader downloader)
@@ -1892,11 +1892,11 @@ public class Main : MonoBehaviour
 
     #region Patching
 
-    private void OnPatchDownloaded(HttpDownloader obj)
+    private void OnPatchDownloaded(HttpDownloader downloader)
     {
         if (coPatchVerification != null)
             StopCoroutine(coPatchVerification);
-        StartCoroutine(PatchVerificationSequence(obj));
+        StartCoroutine(PatchVerificationSequence(downloader));
     }
 
     IEnumerator PatchVerificationSequence(HttpDownloader downloader)
@@ -1945,7 +1945,7 @@ public class Main : MonoBehaviour
             {
                 try
                 {
-                    FileOperations.xe(fullPathPatchFolderOld);
+                    FileOperations.DeleteDirectoryIfExists(fullPathPatchFolderOld);
                     _success = true;
                 }
                 catch
@@ -1984,7 +1984,7 @@ public class Main : MonoBehaviour
         if (helper.State == PatcherHelper.EState.Success)
         {
             StatusMessage("Все файлы успешно обновлены.", EStatus.Default);
-            forceRepair = false;
+            repairAttempted = false;
             StatusGameVersionCheckPersonalRelease();
             return;
         }
@@ -2010,7 +2010,7 @@ public class Main : MonoBehaviour
         }
     }
 
-    private void patcherHelper_OnPatchingProgress(PatcherHelper obj, PatcherHelper.EEventType statusBarEvent)
+    private void patcherHelper_OnPatchingProgress(PatcherHelper helper, PatcherHelper.EEventType statusBarEvent)
     {
         switch (statusBarEvent)
         {
@@ -2024,8 +2024,8 @@ public class Main : MonoBehaviour
                 break;
 
             case PatcherHelper.EEventType.ExtractionProgress:
-                pbPrimary.val = obj.ProgressVal;
-                TaskbarProgress(obj.ProgressVal);
+                pbPrimary.val = helper.ProgressVal;
+                TaskbarProgress(helper.ProgressVal);
                 break;
 
             case PatcherHelper.EEventType.ExtractionSuccess:
@@ -2044,22 +2044,22 @@ public class Main : MonoBehaviour
                 pbPrimary.val = 1f;
                 TaskbarProgress(1f);
                 Window.Taskbar.SetProgressColor(Window.TaskbarColor.Red);
-                StatusMessage("Во время процесса обновления произошла ошибка, обновление невозможно завершить." + PatcherHelper.ErrorDesc(obj.ErrorType), EStatus.Error);
+                StatusMessage("Во время процесса обновления произошла ошибка, обновление невозможно завершить." + PatcherHelper.ErrorDesc(helper.ErrorType), EStatus.Error);
                 break;
 
             case PatcherHelper.EEventType.FilePatchingStarted:
                 StatusMessage("Подготовка к запуску обновления с помощь архива.", EStatus.Default);
                 txtProgressText1.text = "Обновление файлов игры ...";
-                txtProgressText2.text = string.Format("Применение: {0} из {1}", obj.filePatchersCountMax - obj.filePatchersInProgress, obj.filePatchersCountMax);
+                txtProgressText2.text = string.Format("Применение: {0} из {1}", helper.filePatchersCountMax - helper.filePatchersInProgress, helper.filePatchersCountMax);
                 pbPrimary.val = 0f;
                 Window.Taskbar.ResetProgress();
                 TaskbarProgress(0f);
                 break;
 
             case PatcherHelper.EEventType.FilePatchingProgress:
-                txtProgressText2.text = string.Format("Применение: {0} из {1}", obj.filePatchersCountMax - obj.filePatchersInProgress, obj.filePatchersCountMax);
-                pbPrimary.val = obj.ProgressVal;
-                TaskbarProgress(obj.ProgressVal);
+                txtProgressText2.text = string.Format("Применение: {0} из {1}", helper.filePatchersCountMax - helper.filePatchersInProgress, helper.filePatchersCountMax);
+                pbPrimary.val = helper.ProgressVal;
+                TaskbarProgress(helper.ProgressVal);
                 break;
 
             case PatcherHelper.EEventType.FilePatchingSuccess:
@@ -2075,7 +2075,7 @@ public class Main : MonoBehaviour
                 pbPrimary.val = 1f;
                 TaskbarProgress(1f);
                 Window.Taskbar.SetProgressColor(Window.TaskbarColor.Red);
-                StatusMessage("Во время процесса обновления произошла ошибка, обновление невозможно завершить." + PatcherHelper.ErrorDesc(obj.ErrorType), EStatus.Error);
+                StatusMessage("Во время процесса обновления произошла ошибка, обновление невозможно завершить." + PatcherHelper.ErrorDesc(helper.ErrorType), EStatus.Error);
                 break;
         }
     }
@@ -2127,7 +2127,7 @@ public class Main : MonoBehaviour
             {
                 try
                 {
-                    FileOperations.xe(helper.FullPathFolderOld);
+                    FileOperations.DeleteDirectoryIfExists(helper.FullPathFolderOld);
                     _success = true;
                 }
                 catch
@@ -2160,11 +2160,11 @@ public class Main : MonoBehaviour
 
     #region Repair Kit
 
-    private void OnRepairKitDownloaded(HttpDownloader obj)
+    private void OnRepairKitDownloaded(HttpDownloader downloader)
     {
         if (coRepairKitVerification != null)
             StopCoroutine(coRepairKitVerification);
-        StartCoroutine(RepairKitVerificationSequence(obj));
+        StartCoroutine(RepairKitVerificationSequence(downloader));
     }
 
     IEnumerator RepairKitVerificationSequence(HttpDownloader downloader)
@@ -2213,7 +2213,7 @@ public class Main : MonoBehaviour
             {
                 try
                 {
-                    FileOperations.xe(fullPathRepairKitFolder);
+                    FileOperations.DeleteDirectoryIfExists(fullPathRepairKitFolder);
                     _success = true;
                 }
                 catch
@@ -2244,30 +2244,30 @@ public class Main : MonoBehaviour
         sevenZExtractor.Start();
     }
 
-    private void SevenZExtractor_OnExtractionSuccessRepair(SevenZExtractor obj)
+    private void SevenZExtractor_OnExtractionSuccessRepair(SevenZExtractor extractor)
     {
-        if (File.Exists(obj.FilenameArchive))
+        if (File.Exists(extractor.FilenameArchive))
         {
-            File.Delete(obj.FilenameArchive);
+            File.Delete(extractor.FilenameArchive);
         }
         StatusMessage(StringDecoder.amx(1200114914), EStatus.Default);
         txtProgressText1.text = StringDecoder.amx(1200114914);
         pbPrimary.val = 1f;
-        Debug.Log(StringDecoder.amx(1200114885) + obj.PathExtractTo + StringDecoder.amx(1200102879));
-        MoveRepairKitFiles(obj.PathExtractTo);
+        Debug.Log(StringDecoder.amx(1200114885) + extractor.PathExtractTo + StringDecoder.amx(1200102879));
+        MoveRepairKitFiles(extractor.PathExtractTo);
     }
 
     private void MoveRepairKitFiles(string sourceFolder)
     {
         if (coRepairKitFileMove != null)
             StopCoroutine(coRepairKitFileMove);
-        StartCoroutine(PatchFileMoveSequence(sourceFolder));
+        StartCoroutine(RepairKitFileMoveSequence(sourceFolder));
     }
 
     /// <summary>
     /// Переносит распакованные файлы починки в папку с игрой с сохранением структуры папок.
     /// </summary>
-    IEnumerator PatchFileMoveSequence(string sourceFolder)
+    IEnumerator RepairKitFileMoveSequence(string sourceFolder)
     {
         pbPrimary.val = 0f;
         pbPrimary.Mode = ProgressBar.EMode.Default;
@@ -2313,7 +2313,7 @@ public class Main : MonoBehaviour
             {
                 try
                 {
-                    FileOperations.xe(fullPathRepairKitFolder);
+                    FileOperations.DeleteDirectoryIfExists(fullPathRepairKitFolder);
                     _success = true;
                 }
                 catch
@@ -2432,7 +2432,7 @@ public class Main : MonoBehaviour
             case OperationStep.downloadingFullGame:
             case OperationStep.downloadingPatch:
             case OperationStep.downloadingRepairKit:
-                webVersionDownloader.Start(true);
+                currentDownloader.Start(true);
                 progressControls.ShowPause();
                 break;
 
@@ -2449,7 +2449,7 @@ public class Main : MonoBehaviour
                 break;
 
             case OperationStep.applyingRepairKit:
-                ExtractRepairKit(fileHasher.btb());
+                ExtractRepairKit(fileHasher.GetPath());
                 break;
         }
     }
@@ -2462,7 +2462,7 @@ public class Main : MonoBehaviour
             case OperationStep.downloadingFullGame:
             case OperationStep.downloadingPatch:
             case OperationStep.downloadingRepairKit:
-                webVersionDownloader.Pause();
+                currentDownloader.Pause();
                 progressControls.ShowPlay();
                 break;
         }

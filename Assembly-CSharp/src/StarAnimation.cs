@@ -21,7 +21,7 @@ public class StarAnimation : MonoBehaviour
     private float rateAlpha = 0.25f;
 
     private Color colorStarOut;
-    private Color colorStarMein;
+    private Color colorStarLit;
 
     void OnEnable()
     {
@@ -30,7 +30,7 @@ public class StarAnimation : MonoBehaviour
         imageStarLitBits = transform.GetComponentsInChildren<Image>().Where(i => i.gameObject.name.Contains("StarLit")).ToArray();
 
         colorStarOut = new Color(1F, 1F, 1F, 1F);
-        colorStarMein = new Color(1F, 1F, 1F, 1F);
+        colorStarLit = new Color(1F, 1F, 1F, 1F);
     }
 
     void Update()
@@ -44,16 +44,16 @@ public class StarAnimation : MonoBehaviour
         shift = (shift * rateScaling) + (1F - rateScaling);
 
         // With rateAlpha 0.25 the lit alpha stays between 0.75 and about 0.94.
-        colorStarMein.a = 1F - (shift * rateAlpha);
+        colorStarLit.a = 1F - (shift * rateAlpha);
         for (int i = 0; i < imageStarLitBits.Length; i++)
         {
             var img = imageStarLitBits[i];
             img.transform.localScale = Vector3.one * shift;
-            img.color = colorStarMein;
+            img.color = colorStarLit;
         }
 
         // Half the lit bits' fade minus 0.25; a lit alpha of 0.75 gives 0.625, 1 would give 0.75.
-        colorStarOut.a = (1F - ((1F - colorStarMein.a) * 0.5F)) - 0.25F;
+        colorStarOut.a = (1F - ((1F - colorStarLit.a) * 0.5F)) - 0.25F;
         imageStarOut.color = colorStarOut;
         imageStarIn.color = colorStarOut;
     }
