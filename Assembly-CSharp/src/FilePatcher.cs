@@ -14,7 +14,7 @@ public class FilePatcher
         Aborted
     }
 
-    public delegate void DlgOnFinish(FilePatcher p);
+    public delegate void DlgOnFinish(FilePatcher patcher);
 
     private sealed class OutputCapture
     {
@@ -131,7 +131,7 @@ public class FilePatcher
         UnityEngine.Debug.Log("arguments " + arguments);
         var process = new System.Diagnostics.Process();
         
-        int num = -1;
+        int exitCode = -1;
 
         try
         {
@@ -171,11 +171,11 @@ public class FilePatcher
             // so StandardError is complete when read.
             process.WaitForExit();
             errorText = capture.StandardError.ToString().Trim();
-            num = process.ExitCode;
+            exitCode = process.ExitCode;
         }
         catch (Exception e)
         {
-            // The tool could not be started (or the wait was interrupted): num stays -1, which is
+            // The tool could not be started (or the wait was interrupted): exitCode stays -1, which is
             // reported as an Unknown error, so OnFinish still fires.
             errorText = e.Message;
         }
@@ -184,7 +184,7 @@ public class FilePatcher
             process.Close();
         }
 
-        if (num == 0)
+        if (exitCode == 0)
         {
             try
             {
@@ -216,7 +216,7 @@ public class FilePatcher
         }
         else
         {
-            switch (num)
+            switch (exitCode)
             {
                 case 12:
                     // Exit code 12 is told apart only by the exact trimmed error text; any other
@@ -246,7 +246,7 @@ public class FilePatcher
                     break;
                 default:
                     // Only unmapped exit codes are logged.
-                    UnityEngine.Debug.LogError(string.Format("Unknown patcher return value: {0}", num));
+                    UnityEngine.Debug.LogError(string.Format("Unknown patcher return value: {0}", exitCode));
                     UnityEngine.Debug.LogError(errorText);
                     errorType = PatcherHelper.EErrorType.Unknown;
                     break;

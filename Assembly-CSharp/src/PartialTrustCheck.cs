@@ -28,23 +28,23 @@ internal static class PartialTrustCheck
             {
                 Assembly assembly = typeof(ContextHandle).Assembly;
                 Assembly securityAssembly = typeof(SecurityCriticalAttribute).Assembly;
-                bool flag = false;
-                foreach (object obj in assembly.GetCustomAttributes(false))
+                bool hasPartialTrustAttribute = false;
+                foreach (object attribute in assembly.GetCustomAttributes(false))
                 {
-                    if (obj is AllowPartiallyTrustedCallersAttribute)
+                    if (attribute is AllowPartiallyTrustedCallersAttribute)
                     {
-                        flag = true;
+                        hasPartialTrustAttribute = true;
                         continue;
                     }
-                    Type type = obj.GetType();
+                    Type type = attribute.GetType();
                     // A matching security attribute whose byte property is not 2 returns false at
                     // once, even if the partial-trust attribute was already found.
-                    if (type.Assembly == securityAssembly && StringDecoder.amx(1200099087).Equals(type.FullName, StringComparison.Ordinal) && (byte)type.GetProperty(StringDecoder.amx(1200098554)).GetValue(obj, null) != (byte)2)
+                    if (type.Assembly == securityAssembly && StringDecoder.amx(1200099087).Equals(type.FullName, StringComparison.Ordinal) && (byte)type.GetProperty(StringDecoder.amx(1200098554)).GetValue(attribute, null) != 2)
                     {
                         return false;
                     }
                 }
-                result = flag;
+                result = hasPartialTrustAttribute;
             }
             return result;
         }

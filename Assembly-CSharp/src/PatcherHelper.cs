@@ -137,7 +137,7 @@ public class PatcherHelper
         state = EState.Stopped;
     }
 
-    private void Extractor_OnStatusUpdated(SevenZExtractor obj, SevenZExtractor.EEventType evtType)
+    private void Extractor_OnStatusUpdated(SevenZExtractor sender, SevenZExtractor.EEventType evtType)
     {
         switch (evtType)
         {
@@ -145,13 +145,13 @@ public class PatcherHelper
                 Raise(EEventType.ExtractionStarted);
                 break;
             case SevenZExtractor.EEventType.ExtractionProgressBytes:
-                ProgressVal = (float)obj.BytesProcessed / obj.BytesProcessedTotal;
+                ProgressVal = (float)sender.BytesProcessed / sender.BytesProcessedTotal;
                 Raise(EEventType.ExtractionProgress);
                 break;
         }
     }
 
-    private void Extractor_OnExtractionError(SevenZExtractor obj, SevenZExtractor.EErrorType type)
+    private void Extractor_OnExtractionError(SevenZExtractor sender, SevenZExtractor.EErrorType type)
     {
         errorType = EErrorType.DiskWrite;
         state = EState.Error;
@@ -159,7 +159,7 @@ public class PatcherHelper
         OnFinish?.Invoke(this);
     }
 
-    private void Extractor_OnExtractionSuccess(SevenZExtractor obj)
+    private void Extractor_OnExtractionSuccess(SevenZExtractor sender)
     {
         Raise(EEventType.ExtractionSuccess);
         if (File.Exists(fullPathPatch))

@@ -17,18 +17,18 @@ public class PatcherHelperManager : MonoBehaviour
         {
             if (instance == null)
             {
-                GameObject ins = GameObject.Find("Launcher3DXInstance");
+                GameObject host = GameObject.Find("Launcher3DXInstance");
 
-                if (ins == null)
+                if (host == null)
                 {
-                    ins = new GameObject();
+                    host = new GameObject();
                 }
 
-                instance = ins.GetComponent<PatcherHelperManager>();
+                instance = host.GetComponent<PatcherHelperManager>();
 
                 if (instance == null)
                 {
-                    instance = ins.AddComponent<PatcherHelperManager>();
+                    instance = host.AddComponent<PatcherHelperManager>();
                 }
             }
 

@@ -198,7 +198,7 @@ internal sealed class PgpKeyHelper
             {
                 throw new PgpException(StringDecoder.amx(1200115065));
             }
-            if (((PgpEncryptedData)encryptedData).IsIntegrityProtected() && !((PgpEncryptedData)encryptedData).Verify())
+            if (encryptedData.IsIntegrityProtected() && !encryptedData.Verify())
             {
                 throw new PgpException("message failed integrity check");
             }

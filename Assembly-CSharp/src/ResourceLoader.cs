@@ -11,7 +11,7 @@ internal static class ResourceLoader
     /// position.
     /// </summary>
     [ThreadStatic]
-    private static Stream pfStream;
+    private static Stream resourceStream;
 
     /// <summary>
     /// Locking on the type ensures only one ContextStore is ever created; each call still returns a
@@ -34,10 +34,10 @@ internal static class ResourceLoader
 
     public static Stream GetResourceStream()
     {
-        if (pfStream == null)
+        if (resourceStream == null)
         {
-            pfStream = StreamDecryptor.Decrypt(typeof(ResourceLoader).Assembly.GetManifestResourceStream("7f830b22a7f34befccbde6ae639dd73b"), System.Text.Encoding.UTF8.GetBytes("RESOURCE_KEY_PLACEHOLDER"), GetResourceName());
+            resourceStream = StreamDecryptor.Decrypt(typeof(ResourceLoader).Assembly.GetManifestResourceStream("7f830b22a7f34befccbde6ae639dd73b"), System.Text.Encoding.UTF8.GetBytes("RESOURCE_KEY_PLACEHOLDER"), GetResourceName());
         }
-        return pfStream;
+        return resourceStream;
     }
 }

@@ -52,7 +52,7 @@ public class SevenZExtractor
 
     // MARK: - Members
 
-    private int[] stopWorking = new int[1];
+    private int[] extractedFileCount = new int[1];
 
     private EState state;
     public EState State { get { return state; } }
@@ -78,7 +78,7 @@ public class SevenZExtractor
     /// The native extractor writes the extracted file count into slot zero of the array passed to
     /// it; Start resets it to zero.
     /// </summary>
-    public int FileCount { get { return stopWorking[0]; } }
+    public int FileCount { get { return extractedFileCount[0]; } }
 
     private int fileCountTotal;
     public int FileCountTotal { get { return fileCountTotal; } }
@@ -147,7 +147,7 @@ public class SevenZExtractor
         }
 
         state = EState.Extracting;
-        stopWorking[0] = 0;
+        extractedFileCount[0] = 0;
 
         logText("Начинается распаковка 7-Zip " + filenameArchive + " в " + pathExtractTo + "...");
 
@@ -325,7 +325,7 @@ public class SevenZExtractor
 
         int result = SevenZipNative.doDecompress7zip(filenameArchive,
                         pathExtractTo,
-                        stopWorking,
+                        extractedFileCount,
                         true,
                         true, // Filter Files. Patched extractor 16.04
                         null,

@@ -84,11 +84,11 @@ internal static class SignatureVerifier
         return true;
     }
 
-    public static byte[] ComputeHash(object[] sources, byte[] privateKey, ulong nonce)
+    public static byte[] ComputeHash(object[] sourceHashData, byte[] privateKey, ulong nonce)
     {
         byte[] serialized;
         byte[] combined;
-        if (sources == null)
+        if (sourceHashData == null)
         {
             throw new System.ArgumentNullException("sourceHashData");
         }
@@ -102,7 +102,7 @@ internal static class SignatureVerifier
         {
             // Items are concatenated in array order, so reordering sources changes the hash; an
             // empty array hashes zero bytes.
-            foreach (var item in sources)
+            foreach (var item in sourceHashData)
             {
                 serialized = Serializer.Serialize(item);
                 ms.Write(serialized, 0, serialized.Length);
